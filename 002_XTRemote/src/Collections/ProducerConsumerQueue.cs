@@ -74,9 +74,9 @@ namespace XTRemote.Collections
 			}
 			finally
 			{
-				// Signals Dispose even if OnDequeque threw.
-				lock (awaiterLock)
-					awaiter.Signal();
+				// Signals Dispose even if OnDequeque threw. No lock here: Dispose holds awaiterLock
+				// while it waits for this signal.
+				awaiter?.Signal();
 			}
 		}
 		private WaitSimulation awaiter = new WaitSimulation();

@@ -54,3 +54,14 @@ namespace XTRemote.Core
         XT2V2 = 8,
     }
 }
+
+namespace XTRemote.Core
+{
+    internal static class DeviceTypeExtension
+    {
+        /// <summary>
+        /// True for the types whose sensors are flashed as well (see IStatistics).
+        /// </summary>
+        internal static bool HasSensorFirmware(this DeviceType value) => value != DeviceType.Unknown && value != DeviceType.XT2;
+    }
+}

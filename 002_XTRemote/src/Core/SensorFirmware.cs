@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Spitfire.Extensions;
-using Spitfire.Strings;
 
 namespace XTRemote.Core
 {

@@ -27,5 +27,10 @@ namespace XTRemote.Log
         /// The message is an error description.
         /// </summary>
         Error = 3,
+
+        /// <summary>
+        /// The message describes an error the program cannot go on from.
+        /// </summary>
+        Fatal = 4,
     }
 }

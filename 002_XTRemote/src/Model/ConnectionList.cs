@@ -34,6 +34,12 @@ namespace XTRemote.Model
 
         #region ctor
         internal ConnectionList() : this(new InternalConnectionList()) { }
+
+        private ConnectionList(InternalConnectionList list) : base(list)
+        {
+            this.list = list;
+            this.list.CollectionChanged += fn;
+        }
         #endregion ctor
 
         #region OnPropertyChanged

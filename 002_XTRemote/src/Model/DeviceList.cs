@@ -57,6 +57,13 @@ public partial class DeviceList : ReadOnlyObservableCollection<DeviceModel>, INo
 	public DeviceList()
 	: this(new InternalDeviceList()) { }
 
+	private DeviceList(InternalDeviceList list)
+	: base(list) {
+		devices = list;
+		keys    = new KeyCollection(mappings);
+		devices.CollectionChanged += OnDevicesChanged;
+	}
+
 
 
 	private readonly object sync = new object();

@@ -10,5 +10,41 @@ namespace XTRemote.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("255.255.255.255")]
+        public string DiscoveryAddress {
+            get {
+                return ((string)(this["DiscoveryAddress"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("28123")]
+        public int DiscoveryPort {
+            get {
+                return ((int)(this["DiscoveryPort"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("28124")]
+        public int DiscoveryReplyPort {
+            get {
+                return ((int)(this["DiscoveryReplyPort"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://content.vendor.example/content/{0}/")]
+        public string ContentUrl {
+            get {
+                return ((string)(this["ContentUrl"]));
+            }
+        }
     }
 }

@@ -5,7 +5,7 @@ using System.Text;
 namespace XTRemote.Server
 {
     [DebuggerDisplay("{ToString()}")]
-    internal class InterceptionResult : IInterceptionResult
+    internal class InterceptionResult : IInterceptionResult, IDisposable
     {
         private WaitSimulation awaiter;
         public Boolean Success { get; private set; }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using SpitfireUtils;
 
 namespace XTRemote.Server
 {

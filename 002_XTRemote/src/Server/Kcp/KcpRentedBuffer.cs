@@ -1,0 +1,27 @@
+using System;
+using System.Buffers;
+
+namespace XTRemote.Server.Kcp
+{
+    /// <summary>
+    /// A buffer rented from a pool; Dispose gives it back once.
+    /// </summary>
+    public sealed class KcpRentedBuffer : IDisposable
+    {
+        private byte[] array;
+
+        private KcpRentedBuffer(byte[] array) => this.array = array;
+
+        /// <summary>
+        /// Rents an array of at least <paramref name="size"/> bytes from the shared array pool.
+        /// </summary>
+        public static KcpRentedBuffer FromSharedArrayPool(int size) => new KcpRentedBuffer(ArrayPool<byte>.Shared.Rent(size));
+
+        public void Dispose()
+        {
+            byte[] rented = System.Threading.Interlocked.Exchange(ref array, null);
+            if (rented != null)
+                ArrayPool<byte>.Shared.Return(rented);
+        }
+    }
+}
