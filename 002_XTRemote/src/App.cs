@@ -13,13 +13,12 @@ namespace XTRemote
     /// </summary>
     public static class App
     {
-        internal static WebHostingManager HostingManager { get; private set; }
+        internal static WebHostingManager HostingManager { get; } = new WebHostingManager();
 
         public static int Main(string[] args)
         {
             Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
             Logger.NewLogenty += e => Console.WriteLine(e);
-            HostingManager = new WebHostingManager();
             HostingManager.LogMessage += (mac, message) => Logger.Add(LogentryType.Information, "{0}: {1}", mac, message);
             var connections = new ConnectionList();
             var devices = new AutomaticDeviceList(dispatcher);

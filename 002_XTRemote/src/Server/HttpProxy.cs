@@ -161,6 +161,7 @@ namespace XTRemote.Server
                         context.Response.StatusDescription = HttpStatusCode.NotFound.ToString();
                         context.Response.Headers["Cache-control"] = "no-cache";
                         context.Response.Headers["Pragma"] = "no-cache";
+                        context.Response.Close();
                     }
                 }
                 else

@@ -122,8 +122,10 @@ namespace XTRemote.Server
         private void RunSession()
         {
             // The manager keeps this host only once StartServer has returned, and a failed session
-            // must find it there to remove it.
-            SpinWait.SpinUntil(() => manager.Hosts.Contains(this), 1000);
+            // must find it there to remove it; ConnectionExtension.Connect attaches its handlers
+            // after that, Stopped last. Without a dispatcher the events are raised on this thread,
+            // so it waits for them, at most one second.
+            SpinWait.SpinUntil(() => manager.Hosts.Contains(this) && (dispatcher != null || Stopped != null), 1000);
             Raise(() => Starting?.Invoke(this, EventArgs.Empty));
             DataClient session = client;
             bool ready = false;
