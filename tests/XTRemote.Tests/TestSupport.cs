@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Threading;
 using Xunit;
 
 // The tests share fixed ports (the local web servers, discovery, the stand-ins), so they run one
@@ -86,6 +87,55 @@ namespace XTRemote.Tests
             if (!process.HasExited)
                 process.Kill();
             process.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A thread running a Dispatcher, as the program's main thread does. Mono's Dispatcher runs
+    /// what BeginInvoke queues and its timers; work is handed to it that way.
+    /// </summary>
+    public sealed class DispatcherThread : IDisposable
+    {
+        private readonly Thread thread;
+
+        public Dispatcher Dispatcher { get; private set; }
+
+        public DispatcherThread()
+        {
+            using (var ready = new ManualResetEventSlim())
+            {
+                thread = new Thread(() => { Dispatcher = Dispatcher.CurrentDispatcher; ready.Set(); Dispatcher.Run(); }) { IsBackground = true };
+                thread.Start();
+                ready.Wait();
+            }
+        }
+
+        /// <summary>
+        /// Runs the function on the dispatcher's thread and returns its result.
+        /// </summary>
+        public T Run<T>(Func<T> function)
+        {
+            T result = default;
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                {
+                    try { result = function(); }
+                    catch (Exception e) { error = e; }
+                    done.Set();
+                }));
+                Assert.True(done.Wait(10000), "the dispatcher did not run the call");
+            }
+            if (error != null)
+                throw new InvalidOperationException(error.Message, error);
+            return result;
+        }
+
+        public void Dispose()
+        {
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(Dispatcher.InvokeShutdown));
+            thread.Join(5000);
         }
     }
 }

@@ -12,8 +12,9 @@ namespace XTRemote.Core
 {
     // Device discovery. Request and answer are each one UDP datagram holding a BroadcastMessage
     // (one type byte, then UTF-8 text):
-    //   request  type LogMessage, text "CALRINO SEEK <reply port>", sent to the DiscoveryAddress
-    //            setting (default the broadcast address 255.255.255.255) at the DiscoveryPort setting.
+    //   request  type LogMessage, text "CALRINO SEEK <reply port>", sent to each address of the
+    //            DiscoveryAddress setting (default the broadcast address 255.255.255.255; several are
+    //            split by spaces or commas) at the DiscoveryPort setting.
     //   answer   type Accepted, text "CALRINO <MAC> <status> <firmware name> <firmware version>",
     //            sent by each device to the request's sender address at <reply port> (the
     //            DiscoveryReplyPort setting), for example
@@ -31,14 +32,14 @@ namespace XTRemote.Core
         private readonly Dispatcher dispatcher;
         private readonly UdpServer listener;
         private readonly UdpBroadcaster broadcaster;
-        private readonly string address;
+        private readonly string[] addresses;
 
         internal event DeviceListEventHandler NewDeviceResponse;
 
         private CalrinoSeeker(Dispatcher dispatcher)
         {
             this.dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
-            address = Properties.Settings.Default.DiscoveryAddress;
+            addresses = Properties.Settings.Default.DiscoveryAddress.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
             broadcaster = new UdpBroadcaster(Properties.Settings.Default.DiscoveryPort);
             listener = new UdpServer(IPAddress.Any, Properties.Settings.Default.DiscoveryReplyPort);
         }
@@ -59,16 +60,19 @@ namespace XTRemote.Core
         internal void SendBroadcast()
         {
             var message = new BroadcastMessage(MessageType.LogMessage, Prefix + " SEEK " + listener.EndPoint.Port);
-            try
+            foreach (string address in addresses)
             {
-                if (IPAddress.TryParse(address, out IPAddress ip) && ip.Equals(IPAddress.Broadcast))
-                    broadcaster.BroadcastMessage(message);
-                else
-                    broadcaster.UnicastMessage(address, message);
-            }
-            catch (SocketException e)
-            {
-                Logger.Add(e);
+                try
+                {
+                    if (IPAddress.TryParse(address, out IPAddress ip) && ip.Equals(IPAddress.Broadcast))
+                        broadcaster.BroadcastMessage(message);
+                    else
+                        broadcaster.UnicastMessage(address, message);
+                }
+                catch (SocketException e)
+                {
+                    Logger.Add(e);
+                }
             }
         }
 

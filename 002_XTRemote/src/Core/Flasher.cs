@@ -28,7 +28,7 @@ namespace XTRemote.Core
         private const string Filename = "filename";
         /// <summary>
         /// The header block has no closing empty line here; CreatePOST appends the authorization
-        /// string and a final CRLF after it. {0} is the request target, {1} the host and {2} the
+        /// line and the empty line that ends the block. {0} is the request target, {1} the host and {2} the
         /// body length. The Content-Type boundary has two fewer leading dashes than the delimiter
         /// lines in the body, because multipart delimiters are the boundary prefixed with "--".
         /// </summary>
@@ -235,16 +235,17 @@ namespace XTRemote.Core
 
             fullresponse = null;
             var pathTail = uri.AbsolutePath;
+            var query = string.Empty;
             if (parameters != null)
             {
                 // For {a: "1 2", b: "x"} this gives "?a=1%202&b=x"; values are escaped and keys
                 // are not. An empty dictionary gives just "?".
-                pathTail = "?" + string.Join("&", parameters.Select(n => n.Key + "=" + Uri.EscapeDataString(n.Value)));
+                query = "?" + string.Join("&", parameters.Select(n => n.Key + "=" + Uri.EscapeDataString(n.Value)));
             }
 
-            // Only scheme, host, port and pathTail are kept, so the original query and fragment of
-            // uri are dropped.
-            var uriBuilder = new UriBuilder(uri.Scheme, host, uri.Port, pathTail);
+            // Only scheme, host, port, path and query are kept, so the original query and fragment
+            // of uri are dropped.
+            var uriBuilder = new UriBuilder(uri.Scheme, host, uri.Port, pathTail, query);
             uri = uriBuilder.Uri;
 
             try
@@ -287,16 +288,17 @@ namespace XTRemote.Core
             }
 
             var pathTail = uri.AbsolutePath;
+            var query = string.Empty;
             if (parameters != null)
             {
                 // Same query building as the synchronous variant; an empty dictionary gives just
                 // "?".
-                pathTail = "?" + string.Join("&", parameters.Select(n => n.Key + "=" + Uri.EscapeDataString(n.Value)));
+                query = "?" + string.Join("&", parameters.Select(n => n.Key + "=" + Uri.EscapeDataString(n.Value)));
             }
 
-            // Only scheme, host, port and pathTail are kept, so the original query and fragment of
-            // uri are dropped.
-            var uriBuilder = new UriBuilder(uri.Scheme, host, uri.Port, pathTail);
+            // Only scheme, host, port, path and query are kept, so the original query and fragment
+            // of uri are dropped.
+            var uriBuilder = new UriBuilder(uri.Scheme, host, uri.Port, pathTail, query);
             uri = uriBuilder.Uri;
             string response = null;
 
@@ -352,7 +354,7 @@ namespace XTRemote.Core
             // Content-Length counts only the body, not this header. For a 1,000-byte image it is
             // 1,000 plus the UTF-8 byte lengths of boundaryStart and boundaryEnd. {0} is the whole
             // Uri, so the request line carries the absolute form with scheme and host.
-            var headerWithTail = string.Format(CultureInfo.InvariantCulture, headerString + Constants.BasicAuthorizationString + "\r\n",
+            var headerWithTail = string.Format(CultureInfo.InvariantCulture, headerString + Constants.BasicAuthorizationString + "\r\n\r\n",
                                                url, url.Host, length);
 
             return Encoding.UTF8.GetBytes(headerWithTail).Concat(b).ToArray();

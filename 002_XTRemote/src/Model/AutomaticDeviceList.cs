@@ -46,7 +46,7 @@ namespace XTRemote.Model
         public TimeSpan Interval { get => interval;
             set
             {
-                if (interval != value && interval.TotalSeconds <= maxAge.TotalSeconds)
+                if (interval != value && value.TotalSeconds <= maxAge.TotalSeconds)
                 {
                     interval = value;
 
@@ -71,7 +71,7 @@ namespace XTRemote.Model
         public TimeSpan MaxAge { get => maxAge;
             set
             {
-                if (maxAge != value && maxAge.TotalSeconds >= interval.TotalSeconds)
+                if (maxAge != value && value.TotalSeconds >= interval.TotalSeconds)
                 {
                     maxAge = value;
 
@@ -117,11 +117,12 @@ namespace XTRemote.Model
             {
                 if (this.TryGetByMAC(e.Result.MAC, out DeviceModel device))
                 {
-                    // Any answer resets the device to full life. A changed firmware triggers a
-                    // refresh.
+                    // Any answer resets the device to full life. A changed firmware, or a device
+                    // that had missed answers, triggers a refresh.
+                    float age = device.Age;
                     device.Age = 1;
 
-                    if (device.DeviceFirmware != e.Result.Firmware || device.Age < 0.4)
+                    if (device.DeviceFirmware != e.Result.Firmware || age < 0.4)
                     {
                         device.Update(false);
                     }
