@@ -32,6 +32,7 @@ namespace XTRemote.Tests
         {
             Properties.Settings.Default["DiscoveryAddress"] = "127.0.0.2 127.0.0.3";
             var removed = new List<DeviceModel>();
+            var added = new List<string>();
             using (var thread = new DispatcherThread())
             using (DeviceStandIn first = StartDevice("127.0.0.2", "00:11:22:33:44:66", "HPGW-MAX1 0.12.3.beta"))
             {
@@ -39,14 +40,20 @@ namespace XTRemote.Tests
                 AutomaticDeviceList list = thread.Run(() =>
                 {
                     var l = new AutomaticDeviceList(thread.Dispatcher, TimeSpan.FromMilliseconds(300)) { MaxAge = TimeSpan.FromMilliseconds(900) };
-                    ((INotifyCollectionChanged)l).CollectionChanged += (s, e) => { lock (removed) removed.AddRange(e.OldItems?.Cast<DeviceModel>() ?? new DeviceModel[0]); };
+                    ((INotifyCollectionChanged)l).CollectionChanged += (s, e) =>
+                    {
+                        lock (removed) removed.AddRange(e.OldItems?.Cast<DeviceModel>() ?? new DeviceModel[0]);
+                        lock (added) added.AddRange(e.NewItems?.Cast<DeviceModel>().Select(d => d.MAC + " " + d.Status) ?? new string[0]);
+                    };
                     l.Resume();
                     return l;
                 });
                 Assert.True(TestSupport.WaitUntil(() => list.Count == 2), "not both found");
                 DeviceModel xt1v2 = list[Mac("00:11:22:33:44:66")], xt4 = list[Mac("00:11:22:33:44:77")];
                 Assert.Equal((DeviceType.XT1V2, "0.12.3.beta", IPAddress.Parse("127.0.0.2")), (xt1v2.DeviceType, xt1v2.DeviceFirmware.ToString(), xt1v2.Address));
-                Assert.Equal((DeviceType.XT4, "1.4.0", DeviceStatus.Busy), (xt4.DeviceType, xt4.DeviceFirmware.ToString(), xt4.Status));
+                Assert.Equal((DeviceType.XT4, "1.4.0"), (xt4.DeviceType, xt4.DeviceFirmware.ToString()));
+                lock (added)
+                    Assert.Contains("00:11:22:33:44:77 Busy", added);
 
                 // Paused, nothing ages; Resume asks at once, so the answer restores full life.
                 second.Dispose();

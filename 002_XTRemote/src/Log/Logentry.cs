@@ -163,13 +163,10 @@ namespace XTRemote.Log
                 switch (args.Action)
                 {
                     case NotifyCollectionChangedAction.Add:
+                        // NewLogenty is raised by LogInternal.AddInternal for every new entry.
                         foreach (Logentry item in args.NewItems)
                             if (item.Type >= this.maximumFilterLevel)
-                            {
                                 this.filtered.Add(item);
-                                // Only entries that pass the current level are announced.
-                                Logger.InvokeNewLogentry(item);
-                            }
                         break;
                     case NotifyCollectionChangedAction.Remove:
                         // Remove drops the first Filtered entry equal by date, type and message.

@@ -122,12 +122,12 @@ namespace XTRemote.Network.Udp
 			if (data.Length == 0)
 				throw new InvalidOperationException("data is empty");
 
-			Send(data, destination);
 			if (receiveOnCompleted)
 			{
 				// While the listener thread runs, no second receive is issued. The reply comes
 				// from the listener through the one-time handler, which clears itself so only the
-				// first datagram is captured.
+				// first datagram is captured. It is set before sending, so a fast reply is not
+				// missed, and cleared after a wait that elapsed.
 				if (IsRunning)
 				{
 					byte[] result = null;
@@ -139,6 +139,7 @@ namespace XTRemote.Network.Udp
 							result = e.Message.ToArray();
 							awaiter.Signal();
 						};
+						Send(data, destination);
 						// A default timeout waits without limit. If a finite wait elapses, result
 						// is still null.
 						if (timeout == default)
@@ -149,14 +150,17 @@ namespace XTRemote.Network.Udp
 						{
 							awaiter.WaitOne((int)timeout.TotalMilliseconds);
 						}
+						OneTimeMessageReceived = null;
 
 						return result;
 					}
 				}
 				// Without a listener, the reply is read directly from the socket that the send
-				// above created.
+				// creates.
+				Send(data, destination);
 				return ReceiveFrom(destination, timeout);
 			}
+			Send(data, destination);
 			return null;
 		}
 

@@ -57,6 +57,11 @@ namespace XTRemote.Network.Udp
 		protected bool canListen;
 
 		/// <summary>
+		/// 1 once Dispose has run.
+		/// </summary>
+		private int isDisposed;
+
+		/// <summary>
 		/// Gets a value indicating whether this instance is listening.
 		/// </summary>
 		/// <value>
@@ -344,8 +349,11 @@ namespace XTRemote.Network.Udp
 		/// </summary>
 		public virtual void Dispose()
 		{
-			if (Interlocked.CompareExchange(ref running, 1, 0) == 1)
+			// Only the first call releases anything. Stop ends the listener thread, which releases
+			// its socket and clears IsRunning.
+			if (Interlocked.Exchange(ref isDisposed, 1) == 0)
 			{
+				Stop();
 				tokenSource?.Dispose();
 				if (socket != null)
 				{

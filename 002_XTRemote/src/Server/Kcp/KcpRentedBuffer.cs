@@ -9,13 +9,23 @@ namespace XTRemote.Server.Kcp
     public sealed class KcpRentedBuffer : IDisposable
     {
         private byte[] array;
+        private readonly int size;
 
-        private KcpRentedBuffer(byte[] array) => this.array = array;
+        private KcpRentedBuffer(byte[] array, int size)
+        {
+            this.array = array;
+            this.size = size;
+        }
+
+        /// <summary>
+        /// The first bytes of the rented array, as many as were asked for.
+        /// </summary>
+        public Memory<byte> Memory => new Memory<byte>(array, 0, size);
 
         /// <summary>
         /// Rents an array of at least <paramref name="size"/> bytes from the shared array pool.
         /// </summary>
-        public static KcpRentedBuffer FromSharedArrayPool(int size) => new KcpRentedBuffer(ArrayPool<byte>.Shared.Rent(size));
+        public static KcpRentedBuffer FromSharedArrayPool(int size) => new KcpRentedBuffer(ArrayPool<byte>.Shared.Rent(size), size);
 
         public void Dispose()
         {
