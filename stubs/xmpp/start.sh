@@ -21,7 +21,8 @@ for user in "$mac" "$complement"; do
 done
 if ! kill -0 "$(cat /var/lib/xtremote-prosody/prosody.pid 2>/dev/null)" 2>/dev/null; then
     # The package's own server (default config) may have been started by its install.
-    service prosody stop >/dev/null 2>&1 || prosodyctl stop >/dev/null 2>&1 || true
+    service prosody stop >/dev/null 2>&1 || true
+    pkill -f 'bin/prosody' && sleep 1 || true
     prosodyctl --config "$config" start
     for i in $(seq 50); do
         (exec 3<>/dev/tcp/127.0.0.1/5222) 2>/dev/null && break
