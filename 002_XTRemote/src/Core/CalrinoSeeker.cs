@@ -94,7 +94,7 @@ namespace XTRemote.Core
         public void Dispose()
         {
             ((INetworkListener)listener).MessageReceived -= OnMessageReceived;
-            listener.Stop();
+            // UdpServer.Dispose stops the listener thread first.
             listener.Dispose();
         }
 
