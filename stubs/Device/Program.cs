@@ -44,7 +44,8 @@ namespace XTRemote.Stubs.Device
             Firmware = firmware;
             authorization = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(credential.UserName + ":" + credential.Password));
             discovery = new UdpClient(new IPEndPoint(address, discoveryPort));
-            Task.Run(AnswerDiscovery);
+            // Both loops block, so each has a thread of its own rather than one of the pool's.
+            new Thread(AnswerDiscovery) { IsBackground = true }.Start();
             StartHttp();
         }
 
@@ -86,7 +87,7 @@ namespace XTRemote.Stubs.Device
             http = new HttpListener();
             http.Prefixes.Add("http://" + address + ":80/");
             http.Start();
-            Task.Run(Serve);
+            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         private void Serve()

@@ -58,6 +58,8 @@ namespace XTRemote.Tests
                 // Paused, nothing ages; Resume asks at once, so the answer restores full life.
                 second.Dispose();
                 thread.Run(() => { list.Pause(); return 0; });
+                // An answer already under way may still arrive; then nothing more may change.
+                System.Threading.Thread.Sleep(300);
                 float age = xt4.Age;
                 System.Threading.Thread.Sleep(1000);
                 Assert.Equal(age, xt4.Age);
