@@ -44,7 +44,10 @@ namespace XTRemote.Update
 
             if (Uri.TryCreate(updateUrl, UriKind.Absolute, out Uri uri))
             {
-                if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+                // Only HTTPS is downloaded, so the file that is installed with administrator rights
+                // comes unaltered from the server its certificate names. Any other address is taken
+                // as a local path, which a plain http:// address never is.
+                if (uri.Scheme == Uri.UriSchemeHttps)
                 {
                     updatedExecutableName = DownloadFile(uri);
                 }
