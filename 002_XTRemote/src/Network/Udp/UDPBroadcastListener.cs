@@ -57,7 +57,7 @@ namespace XTRemote.Network.Udp
                 return;
 
             // Each receive gets its own buffer, passed as the async state so DataReceived can get
-            // it back. The whole 1024 bytes are parsed, whatever the datagram's length.
+            // it back. Only the bytes the datagram filled are parsed.
             byte[] buffer = new byte[1024];
             listener.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, DataReceived, buffer);
         }
@@ -71,6 +71,18 @@ namespace XTRemote.Network.Udp
             var data = ar.AsyncState as byte[];
             if (data == null)
                 return;
+
+            try
+            {
+                Array.Resize(ref data, listener.EndReceive(ar));
+            }
+            catch (SocketException se)
+            {
+                // A failed receive is logged and listening goes on.
+                Logger.Add(LogentryType.Warning, "UDPBroadcastListener could not receive at port: {0}. {1}", Port, se.Message);
+                StartReceive();
+                return;
+            }
 
             var msg = ParseMessage(data);
             if (msg != null)

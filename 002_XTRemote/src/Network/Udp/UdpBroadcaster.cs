@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 
@@ -69,13 +70,13 @@ namespace XTRemote.Network.Udp
 				var address = System.Net.IPAddress.Broadcast;
 				if(hostName != null)
 				{
-					// An unresolvable name throws from the DNS lookup. An empty address list keeps
-					// the broadcast address; otherwise the first address is used, whatever its
-					// family.
+					// An unresolvable name throws from the DNS lookup. An address list without an
+					// IPv4 address keeps the broadcast address; otherwise the first IPv4 address is
+					// used, as the client sends over IPv4.
 					var hostEntry = Dns.GetHostEntry(hostName);
 					if(hostEntry != null && hostEntry.AddressList != null && hostEntry.AddressList.Length > 0)
 					{
-						address = hostEntry.AddressList[0];
+						address = hostEntry.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? address;
 					}
 				}
 				var endpoint = new System.Net.IPEndPoint(address, port);

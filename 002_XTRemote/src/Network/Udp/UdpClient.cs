@@ -72,8 +72,7 @@ namespace XTRemote.Network.Udp
 			// reference still throws when already running, while this one returns false.
 			if(!IsRunning)
 			{
-				base.Start();
-				return true;
+				return base.Start();
 			}
 			return false;
 		}

@@ -154,27 +154,40 @@ namespace XTRemote.Network.Udp
 				// short.
 				buffer = new byte[0xFFFF];
 				using (var awaiter = new WaitSimulation())
+				using (e = CreateReceiveFromSocketAsyncEventArgs(endpoint, awaiter, ref buffer))
 				{
-					e = CreateReceiveFromSocketAsyncEventArgs(endpoint, awaiter, ref buffer);
 					// A false return means the receive finished at once and Completed will not be
 					// raised, so the handler is run here.
 					if (!socket.ReceiveFromAsync(e))
 					{
 						HandleReceiveFromSocketArgsCompleted(socket, e);
 					}
+					bool received;
 					if(timeout == default)
 					{
-						awaiter.WaitOne();
+						received = awaiter.WaitOne();
 					}
 					else
 					{
-						awaiter.WaitOne((int)timeout.TotalMilliseconds);
+						received = awaiter.WaitOne((int)timeout.TotalMilliseconds);
+					}
+					if (!received)
+					{
+						// The receive is still pending. On the socket a send made, closing it ends
+						// that receive, so it cannot take a later datagram; the next send binds a
+						// new one.
+						if (!canListen)
+						{
+							socket.Dispose();
+							socket = null;
+						}
+						return null;
 					}
 					return buffer.Take(e.BytesTransferred).ToArray();
 				}
 			}
 			// Null is returned while no socket exists, before the first send and while no listener
-			// is bound.
+			// is bound, and when the wait elapsed.
 			return null;
 		}
 
@@ -228,9 +241,9 @@ namespace XTRemote.Network.Udp
 		/// <param name="port">The port.</param>
 		public void Send(byte[] bytes, IPAddress address, int port)
 		{
-			// Every host- and address-based overload ends here, and nothing is sent while no
-			// socket exists. Only the endpoint overload creates one.
-			if (socket != null && bytes != null && address != null)
+			// Every host- and address-based overload ends here; the endpoint overload creates the
+			// socket when none exists.
+			if (bytes != null && address != null)
 			{
 				Send(bytes, new IPEndPoint(address, port));
 			}
@@ -256,11 +269,9 @@ namespace XTRemote.Network.Udp
 				e.SetBuffer(bytes, 0, bytes.Length);
 				e.RemoteEndPoint = endpoint;
 				e.UserToken = this;
-				if (socket.SendToAsync(e))
-				{
-					e.Completed += HandleSocketArgsCompleted;
-				}
-				else
+				// Attached before sending, so an asynchronous completion releases the args.
+				e.Completed += HandleSocketArgsCompleted;
+				if (!socket.SendToAsync(e))
 				{
 					// The send completed synchronously, so no Completed event follows and the args
 					// are released now.
@@ -314,7 +325,10 @@ namespace XTRemote.Network.Udp
 			{
 				listenerThread = new Thread(threadStart);
 				listenerThread.Start(this);
-				return true;
+				// The thread either binds the endpoint and marks this instance running, or ends, so
+				// Start tells whether listening began and a send after it uses the listener's socket.
+				SpinWait.SpinUntil(() => IsRunning || !listenerThread.IsAlive);
+				return IsRunning;
 			}
 			return false;
 		}
@@ -396,17 +410,14 @@ namespace XTRemote.Network.Udp
 						var e = CreateSocketAsyncEventArgs(server);
 
 						// ReceiveFromAsync returns true when the receive is left pending. A false
-						// return finished at once without raising Completed, so the receive is
-						// reissued until one is pending.
+						// return finished at once without raising Completed, so the datagram is
+						// handled here, which also issues the next receive.
 						var completedSync = socket.ReceiveFromAsync(e);
 						if (!completedSync)
 						{
-							while (!completedSync)
-							{
-								completedSync = socket.ReceiveFromAsync(e);
-							}
+							HandleSocketArgsCompleted(socket, e);
 						}
-						// The instance is marked running only once a receive is pending.
+						// The instance is marked running once a receive has been issued.
 						Thread.VolatileWrite(ref server.running, 1);
 						server.stopEvent.Wait();
 						// The field is cleared before leaving the using block disposes the socket.
@@ -467,9 +478,11 @@ namespace XTRemote.Network.Udp
 		/// <param name="e">The <see cref="SocketAsyncEventArgs"/> instance containing the event data.</param>
 		private static void HandleSocketArgsCompleted(object sender, SocketAsyncEventArgs e)
 		{
-			// Only a successful receive re-arms. Any socket error ends the receive chain for this
-			// socket.
-			var repeat = false;
+			// A successful receive re-arms, and so does a connection reset, which a datagram sent
+			// earlier to a closed port leaves on the socket. Any other socket error ends the
+			// receive chain for this socket. Each args object serves one operation and is released
+			// at the end.
+			var repeat = e.SocketError == SocketError.ConnectionReset && e.LastOperation == SocketAsyncOperation.ReceiveFrom;
 			if (e.SocketError == SocketError.Success)
 			{
 				switch (e.LastOperation)
@@ -520,11 +533,11 @@ namespace XTRemote.Network.Udp
 					try
 					{
 						var newArgs = CreateSocketAsyncEventArgs(value: e);
-						// A synchronous completion raises no Completed event, so the handler
-						// recurses to process it and reissue the receive.
+						// A synchronous completion raises no Completed event, so the handler is
+						// queued to process it and reissue the receive, on a stack of its own.
 						if (!socket.ReceiveFromAsync(newArgs))
 						{
-							HandleSocketArgsCompleted(socket, newArgs);
+							ThreadPool.QueueUserWorkItem(_ => HandleSocketArgsCompleted(socket, newArgs));
 						}
 					}
 					catch (ObjectDisposedException)
@@ -533,6 +546,7 @@ namespace XTRemote.Network.Udp
 					}
 				}
 			}
+			e.Dispose();
 		}
 
 		/// <summary>
