@@ -1,5 +1,5 @@
 -- The XMPP server for runs and tests on this machine (Debian's prosody): loopback only, no TLS,
--- PLAIN sign-in allowed, one virtual host for the panels.
+-- PLAIN sign-in allowed, one virtual host for the panels and one for accounts of another domain.
 pidfile = "/var/lib/xtremote-prosody/prosody.pid"
 data_path = "/var/lib/xtremote-prosody"
 certificates = "/var/lib/xtremote-prosody"
@@ -14,3 +14,4 @@ modules_enabled = { "roster", "saslauth", "disco", "posix" }
 modules_disabled = { "s2s", "tls" }
 
 VirtualHost "xmpp.panel.example"
+VirtualHost "other.panel.example"

@@ -1,7 +1,8 @@
 #!/bin/bash
 # Starts the XMPP server for runs and tests (Debian's prosody, config beside this script) and
 # registers the two accounts of a panel: the panel's (its MAC as 12 lower-case hex digits) and the
-# program's (the complement of the MAC the same way), both with the XMPP password.
+# program's (the complement of the MAC the same way), both with the XMPP password, and an account
+# with the panel's name on another domain (other.panel.example), as a foreign sender.
 # Usage: stubs/xmpp/start.sh [MAC] [XMPPPASSWORD]   (defaults 00-11-22-33-44-55 and xmpp-secret)
 set -e
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -19,6 +20,7 @@ complement="$(printf '%012x' $(( 0xFFFFFFFFFFFF ^ 0x$mac )))"
 for user in "$mac" "$complement"; do
     prosodyctl --config "$config" register "$user" xmpp.panel.example "$password"
 done
+prosodyctl --config "$config" register "$mac" other.panel.example "$password"
 if ! kill -0 "$(cat /var/lib/xtremote-prosody/prosody.pid 2>/dev/null)" 2>/dev/null; then
     # The package's own server (default config) may have been started by its install.
     service prosody stop >/dev/null 2>&1 || true

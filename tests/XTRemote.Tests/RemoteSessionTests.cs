@@ -1,9 +1,24 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Matrix;
+using Matrix.Extensions.Client.Message;
+using Matrix.Network.Resolver;
+using Matrix.Sasl;
+using Matrix.Sasl.Plain;
+using Matrix.Xml;
+using Matrix.Xmpp;
+using Matrix.Xmpp.Client;
+using Matrix.Xmpp.Sasl;
+using XTRemote.Core;
 using XTRemote.Model;
+using XTRemote.Server;
 using XTRemote.Stubs.Panel;
 using Xunit;
 
@@ -33,6 +48,12 @@ namespace XTRemote.Tests
                 return (response.StatusCode, response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
         }
 
+        private sealed class Plain : IAuthenticate
+        {
+            public Task<XmppXElement> AuthenticateAsync(Mechanisms mechanisms, XmppClient xmppClient, CancellationToken cancellationToken) =>
+                new PlainProcessor().AuthenticateClientAsync(xmppClient, cancellationToken);
+        }
+
         private static void Disconnect(Connection connection)
         {
             connection.Disconnect();
@@ -57,6 +78,15 @@ namespace XTRemote.Tests
 
                 Assert.Equal((HttpStatusCode.OK, "{\"a\":\"1\",\"b\":\"x y\"}"), Get(address, "/action/statusGet?a=1&b=x%20y"));
                 Assert.Contains("\"message\" : \"" + panel.Token + "\"", Get(address, "/action/tokenGet").Item2);
+                // An account with the panel's name on another domain is not the panel.
+                using (var foreign = new XmppClient { Username = "001122334455", Password = XmppPassword, XmppDomain = "other.panel.example", Resource = "panel",
+                    HostnameResolver = new StaticNameResolver("127.0.0.1", 5222, false), SaslHandler = new Plain() })
+                {
+                    foreign.ConnectAsync().GetAwaiter().GetResult();
+                    foreign.SendMessageAsync(new Matrix.Xmpp.Client.Message { Type = MessageType.Chat, To = new Jid("ffeeddccbbaa", "xmpp.panel.example", "XTRemote"),
+                        Body = "{\"UID\": \"x\", \"action\": \"jcmd/xmppAuth\", \"ret\": 1, \"data\": {\"token\":\"forged\",\"policy\":3,\"user\":\"admin\"}}" }).GetAwaiter().GetResult();
+                    Assert.False(TestSupport.WaitUntil(() => Get(address, "/action/tokenGet").Item2.Contains("forged"), 1500));
+                }
                 Assert.Equal((HttpStatusCode.OK, "{\"error\":\"unknown action: action/reboot\"}"), Get(address, "/action/reboot"));
                 Assert.Contains("Policy 3 (admin), firmware 0.12.3.beta", Get(address, "/action/login").Item2);
                 Assert.Contains("Policy 1 (user)", Get(address, "/setting/index1.htm").Item2);
@@ -90,6 +120,12 @@ namespace XTRemote.Tests
         {
             // No panel signed in: no token arrives, so the interceptor refuses /action/ requests.
             var waiting = new Connection("panel", Mac, "admin", "secret", XmppPassword);
+            // Two starts at once for one panel give one host.
+            using (var both = new Barrier(2))
+            {
+                Task<IWebserver>[] starts = Enumerable.Range(0, 2).Select(i => Task.Run(() => { both.SignalAndWait(); return App.HostingManager.StartServer(waiting); })).ToArray();
+                Assert.Same(starts[0].Result, starts[1].Result);
+            }
             Assert.True(waiting.Connect());
             Uri address = App.HostingManager.Hosts.Single().Address;
             Assert.Equal(HttpStatusCode.NotFound, Get(address, "/action/statusGet").Item1);
@@ -104,6 +140,28 @@ namespace XTRemote.Tests
             // The panel has gone, so the request waits for the timeout.
             Assert.Equal(HttpStatusCode.NotFound, Get(connection.Address, "/action/statusGet").Item1);
             Disconnect(connection);
+        }
+    
+
+        [Fact]
+        public void ProxyAnswersBadGatewayWhenTheTargetIsDown()
+        {
+            using (var proxy = new HttpProxy("http://127.0.0.1:1/content/", "http://localhost:18041/"))
+            {
+                Assert.True(proxy.Start());
+                Assert.Equal(HttpStatusCode.BadGateway, Get(new Uri("http://localhost:18041/"), "/setting/index1.htm").Item1);
+            }
+        }
+
+        [Fact]
+        public void MessagesAreJsonWithAnIdEach()
+        {
+            var client = new DataClient(MAC.TryParse(Mac, out MAC mac) ? mac : MAC.Empty, new XmppNetworkCredential(new NetworkCredential("admin", "secret"), XmppPassword));
+            using (JsonDocument auth = JsonDocument.Parse(new AuthMessage(client).ToString()))
+                Assert.Equal(("jcmd/xmppAuth", "admin", "secret"), (auth.RootElement.GetProperty("action").GetString(), auth.RootElement.GetProperty("user").GetString(), auth.RootElement.GetProperty("passwd").GetString()));
+            var ids = new ConcurrentBag<string>();
+            Parallel.For(0, 20000, i => ids.Add(new DefaultMessage(client, "statusGet").Uid));
+            Assert.Equal(20000, ids.Distinct().Count());
         }
     }
 }

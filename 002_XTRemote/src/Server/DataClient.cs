@@ -24,7 +24,7 @@ namespace XTRemote.Server
 {
     /// <summary>
     /// Chat link to one panel. Both addresses are derived from the panel's MAC, and replies are
-    /// matched by user part only.
+    /// matched by user and domain parts.
     /// </summary>
     internal class DataClient : IDisposable
     {
@@ -223,8 +223,9 @@ namespace XTRemote.Server
                     var body = msg.Body;
                     if (body != null)
                     {
-                        // Only the user parts are compared; the resource is not checked here.
-                        if (from.User == this.Panel.User && to.User == this.Client.User)
+                        // The sender's user and domain and the recipient's user are compared; the
+                        // resource is not checked here.
+                        if (from.User == this.Panel.User && from.Server == this.Panel.Server && to.User == this.Client.User)
                         {
                             // A full address means a direct reply to this client; a bare one is
                             // treated as a broadcast.
@@ -237,7 +238,7 @@ namespace XTRemote.Server
                                     Logger.Add(XTRemote.Log.LogentryType.Warning, "\"urn:xmpp:hints|no-copy\"-tag is missing");
                                 }
                                 var responseMsg = MessageResult.Parse(body);
-                                if (msg != null)
+                                if (responseMsg != null)
                                 {
                                     if (!IsMessageResultHandled(responseMsg))
                                     {

@@ -166,7 +166,7 @@ namespace XTRemote.Server
                 }
                 else
                 {
-                    string url2 = this.TargetUrl.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped) + this.targetPath;
+                    string url2 = this.TargetUrl.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped) + this.targetPath.TrimEnd('/');
                     using (HttpRequestMessage proxyRequest = new HttpRequestMessage(
                       new HttpMethod(context.Request.HttpMethod), url2 + url))
                     {
@@ -223,7 +223,7 @@ namespace XTRemote.Server
                             else
                                 proxyRequest.Headers.Add(requestHeader, headerValue);
                         }
-                        if (!proxyRequest.Headers.Contains("Authorization"))
+                        if (!proxyRequest.Headers.Contains("Authorization") && this.targetCredential != null)
                             proxyRequest.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(
                                 ASCIIEncoding.ASCII.GetBytes($"{targetCredential.UserName}:{targetCredential.Password}")));
                         if (this.tokenSource.IsCancellationRequested) return;
@@ -293,6 +293,12 @@ namespace XTRemote.Server
             }
             catch (TaskCanceledException) { }
             catch (HttpListenerException) { }
+            catch (HttpRequestException)
+            {
+                // The target could not be reached.
+                context.Response.StatusCode = (int)HttpStatusCode.BadGateway;
+                context.Response.Close();
+            }
             finally
             {
                 Interlocked.Decrement(ref numConnections);
@@ -327,9 +333,10 @@ namespace XTRemote.Server
                     }
                     else
                     {
-                        for (int k = 0; k < j; k++)
-                            builder.Append(input[i - j + k]);
-                        builder.Append(c);
+                        // The partial match is dropped: its first character is kept and the search
+                        // resumes right after it, so an occurrence starting inside it is found.
+                        builder.Append(input[i - j]);
+                        i -= j;
                         j = 0;
                     }
                 }

@@ -17,7 +17,7 @@ namespace XTRemote.Server
         protected internal string Token { get; protected set; }
         protected internal Message(DataClient client, String action, String parameter = default(String), TimeSpan timeout = default(TimeSpan))
         {
-            Uid = "UID_" + Interlocked.CompareExchange(ref COUNTER, COUNTER + 1, COUNTER).ToString(CultureInfo.InvariantCulture);
+            Uid = "UID_" + (Interlocked.Increment(ref COUNTER) - 1).ToString(CultureInfo.InvariantCulture);
             Token = client.Token;
             Action = action;
             Timeout = (timeout == default(TimeSpan) ? client.DefaultTimeout : timeout);

@@ -42,8 +42,10 @@ namespace XTRemote.Server
                     if (root.TryGetProperty("action", out JsonElement action))
                         result.Action = action.GetString();
 
+                    // Spaces are turned back into tabs only when the message had tabs, so data
+                    // without them keeps its own spaces.
                     if (root.TryGetProperty("data", out JsonElement data))
-                        result.Data = data.GetRawText().Replace(Substitution, Tabulator);
+                        result.Data = value.Contains(Tabulator) ? data.GetRawText().Replace(Substitution, Tabulator) : data.GetRawText();
 
                     if (root.TryGetProperty("ret", out JsonElement ret))
                         result.Ret = ret.GetInt32();

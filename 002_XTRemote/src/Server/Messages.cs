@@ -90,7 +90,7 @@ namespace XTRemote.Server
         }
         public override string ToString()
         {
-            String values = CRLF + String.Join("," + CRLF, this.values.Select(n => "\"" + n.Key + "\": \"" + n.Value + "\""));
+            String values = this.values.Count == 0 ? String.Empty : "," + CRLF + String.Join("," + CRLF, this.values.Select(n => "\"" + n.Key + "\": \"" + n.Value + "\""));
             return "{" + CRLF + base.ToString() + values + CRLF + "}";
         }
     }

@@ -73,28 +73,31 @@ namespace XTRemote.Server
             IWebserver webserver;
 
             // Reuses the host already stored for this MAC. A new host is only stored after it
-            // starts.
-            webserver = hosts.TryGetValue(mac, out IWebserver h)
-                ? h
-                : new Webserver(this, connection, Log, false);
-
-            if (webserver != null)
+            // starts; the lock keeps a second call for the same MAC from starting another.
+            lock (hosts)
             {
-                if (webserver.IsStarted)
+                webserver = hosts.TryGetValue(mac, out IWebserver h)
+                    ? h
+                    : new Webserver(this, connection, Log, false);
+
+                if (webserver != null)
                 {
-                    return webserver;
+                    if (webserver.IsStarted)
+                    {
+                        return webserver;
+                    }
+
+                    if (webserver.StartServer())
+                    {
+                        hosts[mac] = webserver;
+
+                        return webserver;
+                    }
+
+                    // A host that fails to start is disposed and never stored, so the caller gets
+                    // null.
+                    webserver.Dispose();
                 }
-
-                if (webserver.StartServer())
-                {
-                    hosts[mac] = webserver;
-
-                    return webserver;
-                }
-
-                // A host that fails to start is disposed and never stored, so the caller gets
-                // null.
-                webserver.Dispose();
             }
 
             return null;
