@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Text;
 
 namespace XTRemote
 {
@@ -26,11 +25,5 @@ namespace XTRemote
         /// A device's factory credential, used when a caller gives none.
         /// </summary>
         internal static readonly NetworkCredential NetworkCredential = new NetworkCredential("admin", "admin");
-
-        /// <summary>
-        /// The header line for <see cref="NetworkCredential"/>, without CRLF.
-        /// </summary>
-        internal static readonly string BasicAuthorizationString = "Authorization: Basic " +
-            Convert.ToBase64String(Encoding.ASCII.GetBytes(NetworkCredential.UserName + ":" + NetworkCredential.Password));
     }
 }

@@ -20,13 +20,13 @@ public sealed class EnumerationExtension : MarkupExtension {
 			if (_enumType == value)
 				return;
 
-			// A nullable enum type passes this check, but the type is stored as given.
+			// A nullable enum type is stored as its underlying enum type.
 			Type enumType = Nullable.GetUnderlyingType(value) ?? value;
 
 			if (!enumType.IsEnum)
 				throw new ArgumentException("Type must be an Enum.");
 
-			_enumType = value;
+			_enumType = enumType;
 		}
 	}
 

@@ -35,7 +35,7 @@ namespace XTRemote
         private const string DoubleQuotes = "\\\"";
         private const string SingleQuotes = @"\'";
         /// <summary>
-        /// Holds every character ReplaceChars escapes, plus the backslash, tab, CR and LF. A
+        /// Holds the characters ReplaceChars escapes but +, | and {, plus tab, CR and LF. A
         /// placeholder must be none of these.
         /// </summary>
         public const string PlaceholderInvalidChars = @" *?\'"".$^()[]" + "\t\r\n"; //Characters that can noot be a placeholder.
@@ -105,7 +105,9 @@ namespace XTRemote
                 // The character after the placeholder bounds the group, which captures everything
                 // up to it.
                 ++num2;
-                text += string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (num = num + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] })));
+                // A placeholder at the end of the pattern has no bounding character and captures
+                // the rest of the input.
+                text += num2 < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (num = num + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (num = num + 1).ToString());
                 // startIndex points at the bounding character, not past it. That character is
                 // therefore also emitted as a literal on the next pass, and the match must contain
                 // it.
@@ -266,7 +268,7 @@ namespace XTRemote
             {
                 pattern += ReplaceChars(searchPattern.Substring(startIndex2, num2 - startIndex2));
                 ++num2;
-                pattern += string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (num = num + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] })));
+                pattern += num2 < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (num = num + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (num = num + 1).ToString());
                 startIndex2 = num2;
             }
             if (startIndex2 < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(startIndex2)); }
@@ -335,7 +337,7 @@ namespace XTRemote
             {
                 pattern += ReplaceChars(searchPattern.Substring(startIndex2, num2 - startIndex2));
                 ++num2;
-                pattern += string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (numGroups = numGroups + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] })));
+                pattern += num2 < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (numGroups = numGroups + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (numGroups = numGroups + 1).ToString());
                 startIndex2 = num2;
             }
             if (startIndex2 < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(startIndex2)); }
@@ -411,15 +413,19 @@ namespace XTRemote
                     case ')':
                         text += BracketsClose;
                         continue;
+                    case '+':
+                    case '|':
+                    case '{':
+                    case '\\':
+                        text += @"\" + c;
+                        continue;
                     // These characters pass through unchanged, exactly like the default case.
                     case '!':
                     case '#':
                     case '%':
                     case '&':
-                    case '+':
                     case ',':
                     case '-':
-                    case '\\':
                         break;
                     default:
                         break;

@@ -198,8 +198,8 @@ public static class StringExtensions {
 
 		int max = str.Length - pattern.Length;
 		// After a hit the search resumes one pattern length later, so matches never overlap:
-		// "aaaa" with "aa" gives 0 and 2.
-		for (int index = 0; index <= max; index += pattern.Length) {
+		// "aaaa" with "aa" gives 0 and 2. An empty pattern matches at every position.
+		for (int index = 0; index <= max; index += Math.Max(pattern.Length, 1)) {
 			index = str.IndexOf(pattern, index, StringComparison.Ordinal);
 			if (index < 0) {
 				return indices.ToArray();

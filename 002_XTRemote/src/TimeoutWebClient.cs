@@ -6,7 +6,10 @@ namespace XTRemote
 {
     public class TimeoutWebClient : WebClient
     {
-        private int timeout;
+        /// <summary>
+        /// WebRequest's own default, 100 s, until Timeout is set.
+        /// </summary>
+        private int timeout = 100000;
         private HttpMethod method;
 
         public new int Timeout

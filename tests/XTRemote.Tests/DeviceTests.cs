@@ -108,10 +108,12 @@ namespace XTRemote.Tests
         [Fact]
         public void FlashXT1SendsItsOwnRequestAndWaitsForTheDevice()
         {
-            using (DeviceStandIn device = StartDevice("127.0.0.4", "00:11:22:33:44:55", "XT1 1.2.1"))
+            // A device with its own credential takes the upload with that credential.
+            var own = new NetworkCredential("service", "xt1-secret");
+            using (var device = new DeviceStandIn(IPAddress.Parse("127.0.0.4"), "00:11:22:33:44:55", "XT1 1.2.1", "Ready", own, Properties.Settings.Default.DiscoveryPort, 1000))
             {
-                Assert.Throws<ArgumentException>(() => Flasher.FlashXT1(new Uri("http://localhost/upload.cgi"), Factory, new byte[] { 1 }));
-                Assert.True(Flasher.FlashXT1(new Uri("http://127.0.0.4/upload.cgi"), Factory, Encoding.ASCII.GetBytes("XTFW XT1 1.2.2\n\u0003")));
+                Assert.Throws<ArgumentException>(() => Flasher.FlashXT1(new Uri("http://localhost/upload.cgi"), own, new byte[] { 1 }));
+                Assert.True(Flasher.FlashXT1(new Uri("http://127.0.0.4/upload.cgi"), own, Encoding.ASCII.GetBytes("XTFW XT1 1.2.2\n\u0003")));
                 Assert.Equal(("XT1 1.2.2", 1), (device.Firmware, device.Uploads));
             }
         }
@@ -127,8 +129,10 @@ namespace XTRemote.Tests
                 Assert.Contains("\"request\" : \"/action/firmwareGet?a=1%202&b=x\"", answer);
                 Assert.Contains("\"xver\" : \"HPGW-MAX 1.0.0\"", await Flasher.ExecuteDeviceRequestAsync(uri, parameters, Factory));
                 Assert.Null(await Flasher.ExecuteDeviceRequestAsync(uri, null, new NetworkCredential("admin", "wrong")));
+                using (var client = new TimeoutWebClient())
+                    Assert.Contains("HPGW-MAX 1.0.0", client.DownloadString("http://127.0.0.4/"));
             }
-            Assert.True(Flasher.ExecuteDeviceRequest(uri, out string none, null, Factory));
+            Assert.False(Flasher.ExecuteDeviceRequest(uri, out string none, null, Factory));
             Assert.Null(none);
             await Assert.ThrowsAsync<ArgumentException>(() => Flasher.ExecuteDeviceRequestAsync(new Uri("http://localhost/"), null, Factory));
         }
@@ -145,6 +149,7 @@ namespace XTRemote.Tests
         {
             DeviceModel a = Model("00:00:00:00:00:0A"), b = Model("00:00:00:00:00:0B"), otherA = Model("00:00:00:00:00:0a", "127.0.0.8");
             Assert.True(a == otherA && a != b && a < b && b > a);
+            Assert.Single(new HashSet<DeviceModel> { a, otherA });
 
             var list = new TestList();
             list.AddDevice(a);

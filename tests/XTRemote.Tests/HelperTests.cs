@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,6 +22,8 @@ namespace XTRemote.Tests
             Assert.Null("a[bc".Intermediate("[", "]", false));
             Assert.Null("abc".Intermediate("[", "]"));
             Assert.Equal("0.1.2", "HPGW-MAX 0.1.2".AfterFirst(" "));
+            Assert.Equal(new[] { 0, 2 }, "aaaa".Indices("aa"));
+            Assert.Equal(new[] { 0, 1, 2 }, "ab".Indices(""));
         }
 
         [Fact]
@@ -29,6 +32,13 @@ namespace XTRemote.Tests
             Assert.Equal(new[] { "15" }, RegexHelper.GetMatches("Price: 15 Euro", "Price: § Euro").Single());
             Assert.Equal(new[] { "1", "2" }, "abc 1x2-s".GetMatches("abc §x§-s").Single());
             Assert.Empty(RegexHelper.GetMatches("Cost: 15 Euro", "Price: § Euro"));
+            // Regex syntax in the pattern stands for itself.
+            Assert.Equal(new[] { "2" }, RegexHelper.GetMatches("1+2=3", "1+§=").Single());
+            Assert.Equal(new[] { "x" }, RegexHelper.GetMatches(@"C:\a\x.txt", @"\a\§.").Single());
+            // A placeholder at the end takes the rest of the input.
+            Assert.Equal(new[] { "15 Euro" }, new RegexHelper("Price: §").GetResults("Price: 15 Euro").Single());
+            Assert.Equal(new[] { "15" }, RegexHelper.GetMatches("Price: 15", "Price: §").Single());
+            Assert.Equal(new[] { "15" }, RegexHelper.EnumerateMatches("Price: 15", "Price: §").Single());
         }
 
         [Fact]
@@ -37,6 +47,20 @@ namespace XTRemote.Tests
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, ((byte)1).ArrayWith(new byte[] { 2, 3 }, (byte)4));
             Assert.Equal(new[] { "a", "b", "c" }, new[] { "a" }.ArrayWith("b", new[] { "c" }));
             Assert.Throws<ArgumentException>(() => new[] { "a" }.ArrayWith(1));
+        }
+
+        [Fact]
+        public void CombinedCollectionsKeepTheOrderOfTheirParts()
+        {
+            var first = new ObservableCollection<string> { "a", "b" };
+            var second = new ObservableCollection<string> { "c", "d" };
+            ReadOnlyObservableCollection<string> all = first.CombineObservables(second);
+            Assert.Equal(new[] { "a", "b", "c", "d" }, all);
+            second.Insert(0, "x");
+            first.Insert(1, "y");
+            second.Add("z");
+            second.Remove("c");
+            Assert.Equal(new[] { "a", "y", "b", "x", "d", "z" }, all);
         }
 
         [Fact]

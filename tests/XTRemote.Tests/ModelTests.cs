@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -23,6 +25,7 @@ namespace XTRemote.Tests
                 var fromFile = new DeviceFirmware("0.12.3.beta", file);
                 var fromBytes = new DeviceFirmware(DeviceFirmwareVersion.Parse("0.12.3.beta"), new byte[] { 1, 2, 3 });
                 Assert.True(fromFile == fromBytes);
+                Assert.Single(new HashSet<DeviceFirmware> { fromFile, fromBytes });
                 Assert.False(fromFile == new DeviceFirmware("0.12.3.beta", new byte[] { 1, 2, 4 }));
                 Assert.False(fromFile == new DeviceFirmware("0.12.4.beta", new byte[] { 1, 2, 3 }));
                 var clone = (DeviceFirmware)fromFile.Clone();
@@ -31,6 +34,7 @@ namespace XTRemote.Tests
 
                 var sensor = new SensorFirmware("S1.0", file);
                 Assert.True(sensor == new SensorFirmware("S1.0", new byte[] { 1, 2, 3 }));
+                Assert.Single(new HashSet<SensorFirmware> { sensor, new SensorFirmware("S1.0", new byte[] { 1, 2, 3 }) });
                 Assert.False(sensor == new SensorFirmware("S1.1", new byte[] { 1, 2, 3 }));
                 var sensorClone = (SensorFirmware)sensor.Clone();
                 Assert.True(sensorClone == sensor && !ReferenceEquals(sensorClone.Data, sensor.Data));
@@ -47,8 +51,12 @@ namespace XTRemote.Tests
         public void ConnectionListAddsUpdatesAndRefuses()
         {
             var list = new ConnectionList();
+            var changes = new List<string>();
+            ((INotifyCollectionChanged)list).CollectionChanged += (s, e) => changes.Add(e.Action.ToString());
+            ((INotifyPropertyChanged)list).PropertyChanged += (s, e) => changes.Add(e.PropertyName);
             var first = new Connection("one", "00-11-22-33-44-01", "u", "p", "x");
             list.Add(first);
+            Assert.Equal(new[] { "Count", "Item[]", "Add" }, changes);
             list.Add(new Connection("renamed", "00:11:22:33:44:01", "u2", "p2", "x2"));
             IConnection stored = list.Single();
             Assert.Same(first, stored);

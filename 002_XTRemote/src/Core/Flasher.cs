@@ -40,7 +40,7 @@ namespace XTRemote.Core
             "Content-Type: multipart/form-data; boundary=---------------------------7e03ac269032e\r\n" +
             "User-Agent: Mozilla/5.0 (Windows NT 6.1; WOW64; Trident/7.0; rv:11.0) like Gecko\r\n" +
             "Accept-Encoding: gzip, deflate\r\n" +
-            "Connection: Keep-Alive\r\n" +
+            "Connection: close\r\n" +
             "Content-Length: {2}\r\n" +
             "DNT: 1\r\n" +
             "Host: {1}\r\n" +
@@ -166,7 +166,7 @@ namespace XTRemote.Core
 
             var response = false;
 
-            var postData = CreatePOST(postUri, data);
+            var postData = CreatePOST(postUri, data, credential);
 
             using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
@@ -183,8 +183,8 @@ namespace XTRemote.Core
                     var result = "";
                     int bytes;
                     var buffer = new byte[1024];
-                    // This reads until the device closes the connection, when Receive returns 0.
-                    // The reply is accumulated as ASCII in 1024-byte chunks.
+                    // This reads until the device closes the connection, as the request's
+                    // Connection header asks, when Receive returns 0. The reply is accumulated as ASCII in 1024-byte chunks.
                     do
                     {
                         bytes = socket.Receive(buffer, buffer.Length, SocketFlags.None);
@@ -211,7 +211,7 @@ namespace XTRemote.Core
 
         internal static bool ExecuteDeviceRequest(Uri uri, out string fullresponse, IDictionary<string, string> parameters = null, NetworkCredential credential = null)
         {
-            // fullresponse stays null when the download fails.
+            // fullresponse stays null and the result is false when the download fails.
             if (uri == null)
             {
                 throw new ArgumentNullException(nameof(uri));
@@ -255,10 +255,10 @@ namespace XTRemote.Core
             catch (Exception e)
             {
                 Logger.Add(e);
-                return true;
+                return false;
             }
 
-            return true;
+            return fullresponse != null;
         }
 
         internal static async Task<string> ExecuteDeviceRequestAsync(Uri uri, IDictionary<string, string> parameters = null, NetworkCredential credential = null)
@@ -344,7 +344,7 @@ namespace XTRemote.Core
             return response;
         }
 
-        internal static byte[] CreatePOST(Uri url, byte[] payload)
+        internal static byte[] CreatePOST(Uri url, byte[] payload, NetworkCredential credential)
         {
             var body = Encoding.UTF8.GetBytes(boundaryStart);
             var tail = Encoding.UTF8.GetBytes(boundaryEnd);
@@ -354,7 +354,8 @@ namespace XTRemote.Core
             // Content-Length counts only the body, not this header. For a 1,000-byte image it is
             // 1,000 plus the UTF-8 byte lengths of boundaryStart and boundaryEnd. {0} is the whole
             // Uri, so the request line carries the absolute form with scheme and host.
-            var headerWithTail = string.Format(CultureInfo.InvariantCulture, headerString + Constants.BasicAuthorizationString + "\r\n\r\n",
+            var authorization = "Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(credential.UserName + ":" + credential.Password));
+            var headerWithTail = string.Format(CultureInfo.InvariantCulture, headerString + authorization + "\r\n\r\n",
                                                url, url.Host, length);
 
             return Encoding.UTF8.GetBytes(headerWithTail).Concat(b).ToArray();

@@ -148,7 +148,7 @@ namespace XTRemote.Core
             return x.Equals(y);
         }
 
-        public override int GetHashCode() => base.GetHashCode();
+        public override int GetHashCode() => HashCode.Combine((string)Version, Data.Length);
 
         public int GetHashCode(SensorFirmware obj)
         {

@@ -49,25 +49,25 @@ namespace XTRemote.Log
 		}
 		internal static void Clear()
 		{
-			if (instance.isDisposed)
+			if (instance == null || instance.isDisposed)
 				throw new ObjectDisposedException("Logger");
 			instance.ClearInternal();
 		}
 		internal static bool SaveAsText(string filename, bool overwrite)
 		{
-			if (instance.isDisposed)
+			if (instance == null || instance.isDisposed)
 				throw new ObjectDisposedException("Logger");
 			return instance.SaveAsTextInternal(filename, overwrite);
 		}
 		internal static bool SaveAsXml(string filename, bool overwrite)
 		{
-			if (instance.isDisposed)
+			if (instance == null || instance.isDisposed)
 				throw new ObjectDisposedException("Logger");
 			return instance.SaveAsXmlInternal(filename, overwrite);
 		}
 		internal static bool SaveAsBinary(string filename, bool overwrite)
 		{
-			if (instance.isDisposed)
+			if (instance == null || instance.isDisposed)
 				throw new ObjectDisposedException("Logger");
 			return instance.SaveAsBinaryInternal(filename, overwrite);
 		}
@@ -98,8 +98,8 @@ namespace XTRemote.Log
 								result = result.AddMinutes((double)int.Parse(strArray[1], CultureInfo.InvariantCulture.NumberFormat));
 								result = result.AddSeconds((double)int.Parse(strArray[2], CultureInfo.InvariantCulture.NumberFormat));
 								// Added directly rather than through AddInternal, so no NewLogenty
-								// event is raised for loaded entries.
-								instance.entries.Add(new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), str3), result, str2));
+								// event is raised for loaded entries; the write lock is still taken.
+								instance.AddLocked(new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), str3), result, str2));
 							}
 						}
 					}
@@ -125,7 +125,7 @@ namespace XTRemote.Log
 				// Dates are parsed with the invariant culture, matching how XmlLogfile writes
 				// them.
 				foreach (XmlLogfile.XmlLogentry logEntry in xmlLogfile.LogEntries)
-					instance.entries.Add(new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), logEntry.Type), DateTime.Parse(logEntry.Date, (IFormatProvider)CultureInfo.InvariantCulture), logEntry.Message));
+					instance.AddLocked(new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), logEntry.Type), DateTime.Parse(logEntry.Date, (IFormatProvider)CultureInfo.InvariantCulture), logEntry.Message));
 			}
 			catch
 			{
@@ -149,7 +149,7 @@ namespace XTRemote.Log
 				if (logentryArray == null)
 					return false;
 				foreach (Logentry logentry in logentryArray)
-					instance.entries.Add(logentry);
+					instance.AddLocked(logentry);
 			}
 			catch
 			{
@@ -189,7 +189,27 @@ namespace XTRemote.Log
 		}
 		private void ClearInternal()
 		{
-			entries.Clear();
+			syncLock.EnterWriteLock();
+			try
+			{
+				entries.Clear();
+			}
+			finally
+			{
+				syncLock.ExitWriteLock();
+			}
+		}
+		private void AddLocked(Logentry logentry)
+		{
+			syncLock.EnterWriteLock();
+			try
+			{
+				entries.Add(logentry);
+			}
+			finally
+			{
+				syncLock.ExitWriteLock();
+			}
 		}
 		private bool SaveAsTextInternal(string filename, bool overwrite)
 		{
@@ -197,13 +217,17 @@ namespace XTRemote.Log
 			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200.0));
 			try
 			{
-				logentryArray = entries.ToArray<Logentry>();
+				if (lockTaken)
+					logentryArray = entries.ToArray<Logentry>();
 			}
 			finally
 			{
 				if (lockTaken)
 					syncLock.ExitReadLock();
 			}
+			// Without the lock there is nothing to save, and the file stays as it is.
+			if (!lockTaken)
+				return false;
 			try
 			{
 				if (overwrite || !File.Exists(filename))
@@ -223,13 +247,17 @@ namespace XTRemote.Log
 			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200.0));
 			try
 			{
-				logentryArray = entries.ToArray<Logentry>();
+				if (lockTaken)
+					logentryArray = entries.ToArray<Logentry>();
 			}
 			finally
 			{
 				if (lockTaken)
 					syncLock.ExitReadLock();
 			}
+			// Without the lock there is nothing to save, and the file stays as it is.
+			if (!lockTaken)
+				return false;
 			// Append mode for XML reads the existing file, puts its entries before the current
 			// ones and rewrites the whole file. If the existing file can't be read, nothing is
 			// written and false is returned.
@@ -290,6 +318,9 @@ namespace XTRemote.Log
 				if (lockTaken)
 					syncLock.ExitReadLock();
 			}
+			// Without the lock there is nothing to save, and the file stays as it is.
+			if (!lockTaken)
+				return false;
 			if (!overwrite && File.Exists(filename))
 			{
 				try

@@ -55,8 +55,14 @@ namespace XTRemote.Log
 			Debug("Logging started.");
 		}
 		/// <summary>
-		/// Runs only if a Logger instance is created and collected. It releases the shared
-		/// LogInternal, after which Add throws ObjectDisposedException.
+		/// All members are static, so no instance is created, and the finalizer below, which
+		/// would release the shared LogInternal, does not run.
+		/// </summary>
+		private Logger()
+		{
+		}
+		/// <summary>
+		/// Releases the shared LogInternal, after which Add throws ObjectDisposedException.
 		/// </summary>
 		~Logger()
 		{
@@ -164,8 +170,7 @@ namespace XTRemote.Log
 		{
 			if (args == null)
 				throw new ArgumentNullException("args");
-			// An exception from any handler is swallowed and skips the remaining handlers for that
-			// entry.
+			// An exception from a handler is swallowed, and the remaining handlers still run.
 			try
 			{
 				LogentryEventHandler newLogenty = NewLogenty;
@@ -176,14 +181,20 @@ namespace XTRemote.Log
 				// priority. It is skipped if that dispatcher is shutting down.
 				foreach (LogentryEventHandler eventHandler in newLogenty.GetInvocationList())
 				{
-					if (eventHandler.Target is DispatcherObject target && !target.CheckAccess())
+					try
 					{
-						Dispatcher dispatcher = target.Dispatcher;
-						if (dispatcher != null && !dispatcher.HasShutdownStarted && !dispatcher.HasShutdownFinished)
-							dispatcher.Invoke(DispatcherPriority.DataBind, (Delegate)eventHandler, (object)args);
+						if (eventHandler.Target is DispatcherObject target && !target.CheckAccess())
+						{
+							Dispatcher dispatcher = target.Dispatcher;
+							if (dispatcher != null && !dispatcher.HasShutdownStarted && !dispatcher.HasShutdownFinished)
+								dispatcher.Invoke(DispatcherPriority.DataBind, (Delegate)eventHandler, (object)args);
+						}
+						else
+							eventHandler(args);
 					}
-					else
-						eventHandler(args);
+					catch (Exception)
+					{
+					}
 				}
 			}
 			catch (Exception)

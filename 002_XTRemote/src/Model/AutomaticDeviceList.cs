@@ -217,7 +217,7 @@ namespace XTRemote.Model
 
             lock (this.objLock)
             {
-                items = ((IEnumerable<Device>)this).ToArray();
+                items = this.ToArray();
             }
 
             return ((IEnumerable<Device>)items).GetEnumerator();

@@ -15,16 +15,17 @@ namespace XTRemote.Model
         /// </summary>
         private readonly InternalConnectionList list;
         /// <summary>
-        /// The interface accessors attach subscribers to the base class event.
+        /// The interface accessors attach subscribers to the events below, which this class
+        /// raises.
         /// </summary>
         event NotifyCollectionChangedEventHandler INotifyCollectionChanged.CollectionChanged {
-            add { base.CollectionChanged += value; }
-            remove { base.CollectionChanged -= value; }
+            add { CollectionChanged += value; }
+            remove { CollectionChanged -= value; }
         }
 
         event PropertyChangedEventHandler INotifyPropertyChanged.PropertyChanged {
-            add { base.PropertyChanged += value; }
-            remove { base.PropertyChanged -= value; }
+            add { PropertyChanged += value; }
+            remove { PropertyChanged -= value; }
         }
         protected override event NotifyCollectionChangedEventHandler CollectionChanged;
 

@@ -98,7 +98,7 @@ namespace XTRemote.Model
         #endregion IEqualityComparer<Device>.Equals
 
         #region Object.GetHashCode
-        public override int GetHashCode() => base.GetHashCode();
+        public override int GetHashCode() => MAC.GetHashCode();
         #endregion Object.GetHashCode
 
         #region IEqualityComparer<Device>.GetHashCode

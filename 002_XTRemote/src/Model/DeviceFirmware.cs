@@ -190,7 +190,7 @@ namespace XTRemote.Model
                 return x.Equals(y);
         }
 
-        public override int GetHashCode() => base.GetHashCode();
+        public override int GetHashCode() => HashCode.Combine(Version, Data.Length);
 
         public int GetHashCode(DeviceFirmware obj)
         {

@@ -69,7 +69,7 @@ public partial class DeviceList : ReadOnlyObservableCollection<DeviceModel>, INo
 	private readonly object sync = new object();
 
 	[DebuggerStepThrough] private void OnDevicesChanged(object sender, NotifyCollectionChangedEventArgs e) {
-		lock (mappings)
+		lock (sync)
 			switch (e.Action) {
 				case NotifyCollectionChangedAction.Add:
 					// Dictionary.Add throws ArgumentException if another device already holds this

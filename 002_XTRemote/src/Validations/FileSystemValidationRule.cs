@@ -33,7 +33,7 @@ namespace XTRemote.Validations
                     // such as a letter root are caught by the drive type check below.
                     if (pathRoot?.StartsWith(@"\\") == true)
                         return new ValidationResult(false, "UNC-Pfade sind nicht erlaubt.");
-                    else if (pathRoot != null && new DriveInfo(pathRoot).DriveType == DriveType.Network)
+                    else if (!string.IsNullOrEmpty(pathRoot) && new DriveInfo(pathRoot).DriveType == DriveType.Network)
                         return new ValidationResult(false, "UNC-Pfade sind nicht erlaubt.");
                 }
 

@@ -99,8 +99,7 @@ namespace XTRemote.Validations
                     bool result = false;
                     if (isAbsolute)
                     {
-                        // HTTP is matched on the parsed scheme. HTTPS, FTP and FILE are matched as
-                        // case-insensitive prefixes of the raw input text.
+                        // Each scheme is matched on the parsed URI, case-insensitively.
                         if (string.Equals(uri.Scheme, System.Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase))
                         {
                             result = true;
@@ -108,21 +107,21 @@ namespace XTRemote.Validations
                                 return new ValidationResult(false, "\"http\" ist nicht erlaubt.");
                         }
 
-                        if (t.StartsWith(System.Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(uri.Scheme, System.Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
                         {
                             result = true;
                             if (!AllowHttps)
                                 return new ValidationResult(false, "\"https\" ist nicht erlaubt.");
                         }
 
-                        if (t.StartsWith(System.Uri.UriSchemeFtp, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(uri.Scheme, System.Uri.UriSchemeFtp, StringComparison.OrdinalIgnoreCase))
                         {
                             result = true;
                             if (!AllowFtp)
                                 return new ValidationResult(false, "\"ftp\" ist nicht erlaubt.");
                         }
 
-                        if (t.StartsWith(System.Uri.UriSchemeFile, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(uri.Scheme, System.Uri.UriSchemeFile, StringComparison.OrdinalIgnoreCase))
                         {
                             result = true;
                             if (!AllowFile)

@@ -719,7 +719,7 @@ namespace System.Collections
             if (value == null)
                 throw new ArgumentNullException(nameof(value));
 
-            return value.ToImmutableList().AsReadOnly();
+            return new ReadOnlyCollection<T>(value.ToImmutableList());
         }
 
         /// <summary>
@@ -992,17 +992,17 @@ namespace System.Collections
                 switch (args.Action)
                 {
                     case NotifyCollectionChangedAction.Add:
-                        // New items go to the end of the sender's range in the merged list, and
-                        // the position inside the sender is not used. A sender that is not one of
+                        // New items go to their position inside the sender, counted from the start
+                        // of the sender's range in the merged list. A sender that is not one of
                         // the wrapped ObservableEnumerable instances yields -1, and then the items
-                        // are appended at the end.
-                        AddItems(args.NewItems?.OfType<T>() ?? Enumerable.Empty<T>(), FindStartIndex(sender as ObservableEnumerable<T>));
+                        // are appended at the end. Cast keeps null items, which OfType would drop.
+                        AddItems(args.NewItems?.Cast<T>() ?? Enumerable.Empty<T>(), FindStartIndex(sender as ObservableEnumerable<T>, args.NewStartingIndex, args.NewItems?.Count ?? 0));
                         break;
                     case NotifyCollectionChangedAction.Remove:
                         // Removal is by equality. The first equal item anywhere in the merged list
                         // is removed, and when items repeat it can belong to a different
                         // sub-collection.
-                        RemoveItems(args.OldItems?.OfType<T>() ?? Enumerable.Empty<T>());
+                        RemoveItems(args.OldItems?.Cast<T>() ?? Enumerable.Empty<T>());
                         break;
 
                     case NotifyCollectionChangedAction.Reset:
@@ -1019,8 +1019,8 @@ namespace System.Collections
                         // first equal occurrence in the merged list and overwritten in place.
                         if (args.OldItems != null && args.NewItems != null)
                         {
-                            var oldItems = args.OldItems.OfType<T>().ToArray();
-                            var newItems = args.NewItems.OfType<T>().ToArray();
+                            var oldItems = args.OldItems.Cast<T>().ToArray();
+                            var newItems = args.NewItems.Cast<T>().ToArray();
                             for (var i = 0; i < args.OldItems.Count; i++)
                             {
                                 var index = IndexOf(oldItems[i]);
@@ -1054,22 +1054,23 @@ namespace System.Collections
             }
 
             /// <summary>
-            /// Sums the current counts of the sub-collections up to and including the given one,
-            /// then subtracts one. The sender's count already includes the added item: with A
-            /// holding 2 and B growing from 3 to 4, the result is 2 + 4 - 1 = 5, the slot just past
-            /// B's old items. The sender is matched by reference, which works because each
-            /// ObservableEnumerable raises with itself as sender.
+            /// Sums the current counts of the sub-collections before the given one and adds the
+            /// position of the new items inside it: with A holding 2 and an item inserted at 1 in
+            /// B, the result is 2 + 1 = 3. Without a position, the added items are taken to be
+            /// the last ones of the given collection, whose count already includes them. The sender
+            /// is matched by reference, which works because each ObservableEnumerable raises with
+            /// itself as sender.
             /// </summary>
-            private int FindStartIndex(ObservableEnumerable<T> collection)
+            private int FindStartIndex(ObservableEnumerable<T> collection, int position, int added)
             {
                 if (collection != null)
                 {
                     var index = 0;
                     foreach (var currentCollection in collections)
                     {
-                        index += currentCollection.Count();
                         if (currentCollection == collection)
-                            return index - 1;
+                            return index + (position < 0 ? currentCollection.Count() - added : position);
+                        index += currentCollection.Count();
                     }
                 }
 
