@@ -50,6 +50,7 @@ namespace XTRemote.Tests
                 });
                 Assert.True(TestSupport.WaitUntil(() => list.Count == 2), "not both found");
                 DeviceModel xt1v2 = list[Mac("00:11:22:33:44:66")], xt4 = list[Mac("00:11:22:33:44:77")];
+                Assert.Contains<Device>(xt4, list);
                 Assert.Equal((DeviceType.XT1V2, "0.12.3.beta", IPAddress.Parse("127.0.0.2")), (xt1v2.DeviceType, xt1v2.DeviceFirmware.ToString(), xt1v2.Address));
                 Assert.Equal((DeviceType.XT4, "1.4.0"), (xt4.DeviceType, xt4.DeviceFirmware.ToString()));
                 lock (added)
