@@ -93,7 +93,10 @@ namespace XTRemote.Stubs.Panel
             client.SendMessageAsync(answer);
         }
 
-        private sealed class Plain : IAuthenticate
+        /// <summary>
+        /// Signs in with SASL PLAIN; the tests sign in other accounts with it too.
+        /// </summary>
+        public sealed class Plain : IAuthenticate
         {
             public Task<XmppXElement> AuthenticateAsync(Mechanisms mechanisms, XmppClient xmppClient, CancellationToken cancellationToken) =>
                 new PlainProcessor().AuthenticateClientAsync(xmppClient, cancellationToken);

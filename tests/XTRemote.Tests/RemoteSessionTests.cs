@@ -10,12 +10,8 @@ using System.Threading.Tasks;
 using Matrix;
 using Matrix.Extensions.Client.Message;
 using Matrix.Network.Resolver;
-using Matrix.Sasl;
-using Matrix.Sasl.Plain;
-using Matrix.Xml;
 using Matrix.Xmpp;
 using Matrix.Xmpp.Client;
-using Matrix.Xmpp.Sasl;
 using XTRemote.Core;
 using XTRemote.Model;
 using XTRemote.Server;
@@ -48,12 +44,6 @@ namespace XTRemote.Tests
                 return (response.StatusCode, response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
         }
 
-        private sealed class Plain : IAuthenticate
-        {
-            public Task<XmppXElement> AuthenticateAsync(Mechanisms mechanisms, XmppClient xmppClient, CancellationToken cancellationToken) =>
-                new PlainProcessor().AuthenticateClientAsync(xmppClient, cancellationToken);
-        }
-
         private static void Disconnect(Connection connection)
         {
             connection.Disconnect();
@@ -80,7 +70,7 @@ namespace XTRemote.Tests
                 Assert.Contains("\"message\" : \"" + panel.Token + "\"", Get(address, "/action/tokenGet").Item2);
                 // An account with the panel's name on another domain is not the panel.
                 using (var foreign = new XmppClient { Username = "001122334455", Password = XmppPassword, XmppDomain = "other.panel.example", Resource = "panel",
-                    HostnameResolver = new StaticNameResolver("127.0.0.1", 5222, false), SaslHandler = new Plain() })
+                    HostnameResolver = new StaticNameResolver("127.0.0.1", 5222, false), SaslHandler = new PanelStandIn.Plain() })
                 {
                     foreign.ConnectAsync().GetAwaiter().GetResult();
                     foreign.SendMessageAsync(new Matrix.Xmpp.Client.Message { Type = MessageType.Chat, To = new Jid("ffeeddccbbaa", "xmpp.panel.example", "XTRemote"),

@@ -184,7 +184,8 @@ namespace XTRemote.Core
                     int bytes;
                     var buffer = new byte[1024];
                     // This reads until the device closes the connection, as the request's
-                    // Connection header asks, when Receive returns 0. The reply is accumulated as ASCII in 1024-byte chunks.
+                    // Connection header asks, when Receive returns 0. The reply is accumulated
+                    // as ASCII in 1024-byte chunks.
                     do
                     {
                         bytes = socket.Receive(buffer, buffer.Length, SocketFlags.None);
