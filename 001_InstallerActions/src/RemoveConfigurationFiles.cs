@@ -56,15 +56,14 @@ public class RemoveConfigurationFiles : Installer
                     // An empty "URL Protocol" value is what makes Windows treat this key as a link
                     // scheme.
                     root.SetValue("URL Protocol", string.Empty);
-                    // Builds XTRemote\shell\open\command. The variable names do not match the key
-                    // names.
-                    using var defaultIcon = root.CreateSubKey("shell")!;
-                    using var shell = defaultIcon.CreateSubKey("open")!;
-                    using var open = shell.CreateSubKey("command")!;
+                    // Builds XTRemote\shell\open\command.
+                    using var shell = root.CreateSubKey("shell")!;
+                    using var open = shell.CreateSubKey("open")!;
+                    using var command = open.CreateSubKey("command")!;
                     // %1 is replaced by the full link that was opened, so the program receives it
                     // as its argument. Both parts are quoted so paths and links with spaces stay
                     // whole.
-                    open.SetValue(string.Empty, $"\"{applicationPath}\" \"%1\"");
+                    command.SetValue(string.Empty, $"\"{applicationPath}\" \"%1\"");
                 }
             }
             catch
