@@ -3,7 +3,7 @@ using System;
 namespace XTRemote.Network.Udp
 {
     /// <summary>
-    /// Represents the delegate function that is called when the <see cref="UdpListener"/> instance received an broadcast message.
+    /// Represents the delegate function that is called when the <see cref="UDPBroadcastListener"/> instance received an broadcast message.
     /// </summary>
     /// <param name="msg">Contains detailed information about the received message.</param>
     public delegate void CommandReceived(BroadcastMessage msg);
