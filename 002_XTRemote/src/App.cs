@@ -18,7 +18,7 @@ namespace XTRemote
         public static int Main(string[] args)
         {
             Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
-            Logger.NewLogenty += e => Console.WriteLine(e);
+            Logger.NewLogentry += e => Console.WriteLine(e);
             HostingManager.LogMessage += (mac, message) => Logger.Add(LogentryType.Information, "{0}: {1}", mac, message);
             var connections = new ConnectionList();
             var devices = new AutomaticDeviceList(dispatcher);

@@ -34,7 +34,7 @@ namespace XTRemote.Tests
             string text = "announced " + Guid.NewGuid();
             int count = 0;
             LogentryEventHandler handler = e => { if (e.Message == text) Interlocked.Increment(ref count); };
-            Logger.NewLogenty += handler;
+            Logger.NewLogentry += handler;
             try
             {
                 Logger.Add(LogentryType.Error, text);
@@ -44,7 +44,7 @@ namespace XTRemote.Tests
             }
             finally
             {
-                Logger.NewLogenty -= handler;
+                Logger.NewLogentry -= handler;
             }
         }
 

@@ -79,27 +79,27 @@ namespace XTRemote.Log
 				// whose date fails to parse, or whose time lacks three fields, are skipped
 				// silently. An unknown type name or a non-numeric time part ends the load with
 				// false and keeps the entries read so far.
-				foreach (string str1 in File.ReadAllLines(filename))
+				foreach (string line in File.ReadAllLines(filename))
 				{
-					if (!string.IsNullOrWhiteSpace(str1))
+					if (!string.IsNullOrWhiteSpace(line))
 					{
-						string str2 = str1.AfterFirst(") ", false);
-						string str3 = str1.Intermediate("(", " - ", true).Trim();
-						string str4 = str1.Intermediate(" - ", ") ", true);
-						DateTime result = new DateTime();
+						string message = line.AfterFirst(") ", false);
+						string type = line.Intermediate("(", " - ", true).Trim();
+						string dateAndTime = line.Intermediate(" - ", ") ", true);
+						DateTime result;
 						// The date part holds only the day, so the time is added separately;
 						// "14:07:30" adds 14 hours, 7 minutes and 30 seconds to midnight.
-						if (DateTime.TryParse(str4.BeforeFirst(", ", false), out result))
+						if (DateTime.TryParse(dateAndTime.BeforeFirst(", ", false), out result))
 						{
-							string[] strArray = str4.AfterFirst(", ", false).Split(':');
-							if (strArray.Length == 3)
+							string[] time = dateAndTime.AfterFirst(", ", false).Split(':');
+							if (time.Length == 3)
 							{
-								result = result.AddHours((double)int.Parse(strArray[0], CultureInfo.InvariantCulture.NumberFormat));
-								result = result.AddMinutes((double)int.Parse(strArray[1], CultureInfo.InvariantCulture.NumberFormat));
-								result = result.AddSeconds((double)int.Parse(strArray[2], CultureInfo.InvariantCulture.NumberFormat));
-								// Added directly rather than through AddInternal, so no NewLogenty
+								result = result.AddHours(int.Parse(time[0], CultureInfo.InvariantCulture.NumberFormat));
+								result = result.AddMinutes(int.Parse(time[1], CultureInfo.InvariantCulture.NumberFormat));
+								result = result.AddSeconds(int.Parse(time[2], CultureInfo.InvariantCulture.NumberFormat));
+								// Added directly rather than through AddInternal, so no NewLogentry
 								// event is raised for loaded entries; the write lock is still taken.
-								instance.AddLocked(new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), str3), result, str2));
+								instance.AddLocked(new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), type), result, message));
 							}
 						}
 					}
@@ -115,17 +115,17 @@ namespace XTRemote.Log
 		{
 			try
 			{
-				object obj = (object)null;
-				string @string = File.ReadAllText(filename);
-				using (MemoryStream memoryStream = new MemoryStream(Encoding.GetBytes(@string)))
-					obj = xml.Deserialize((Stream)memoryStream);
+				object obj;
+				string text = File.ReadAllText(filename);
+				using (MemoryStream memoryStream = new MemoryStream(Encoding.GetBytes(text)))
+					obj = xml.Deserialize(memoryStream);
 				XmlLogfile xmlLogfile = obj as XmlLogfile;
 				if (xmlLogfile == null)
 					return false;
 				// Dates are parsed with the invariant culture, matching how XmlLogfile writes
 				// them.
 				foreach (XmlLogfile.XmlLogentry logEntry in xmlLogfile.LogEntries)
-					instance.AddLocked(new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), logEntry.Type), DateTime.Parse(logEntry.Date, (IFormatProvider)CultureInfo.InvariantCulture), logEntry.Message));
+					instance.AddLocked(new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), logEntry.Type), DateTime.Parse(logEntry.Date, CultureInfo.InvariantCulture), logEntry.Message));
 			}
 			catch
 			{
@@ -137,13 +137,13 @@ namespace XTRemote.Log
 		{
 			try
 			{
-				object obj = (object)null;
+				object obj;
 				using (FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.None))
 				{
 					BinaryFormatter binaryFormatter = new BinaryFormatter();
 					// The binder limits which types the file may instantiate.
 					binaryFormatter.Binder = new LogentryBinder();
-					obj = binaryFormatter.Deserialize((Stream)fileStream);
+					obj = binaryFormatter.Deserialize(fileStream);
 				}
 				Logentry[] logentryArray = obj as Logentry[];
 				if (logentryArray == null)
@@ -163,7 +163,7 @@ namespace XTRemote.Log
 			if (instance == null)
 				return;
 			instance.Dispose();
-			instance = (LogInternal)null;
+			instance = null;
 		}
 		private void AddInternal(Logentry logentry)
 		{
@@ -171,7 +171,7 @@ namespace XTRemote.Log
 				return;
 			// Waits at most 200 ms for the write lock. On timeout the entry is dropped and no
 			// event is raised.
-			bool lockTaken = syncLock.TryEnterWriteLock(TimeSpan.FromMilliseconds(200.0));
+			bool lockTaken = syncLock.TryEnterWriteLock(TimeSpan.FromMilliseconds(200));
 			try
 			{
 				if (lockTaken)
@@ -213,12 +213,12 @@ namespace XTRemote.Log
 		}
 		private bool SaveAsTextInternal(string filename, bool overwrite)
 		{
-			Logentry[] logentryArray = (Logentry[])null;
-			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200.0));
+			Logentry[] logentryArray = null;
+			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200));
 			try
 			{
 				if (lockTaken)
-					logentryArray = entries.ToArray<Logentry>();
+					logentryArray = entries.ToArray();
 			}
 			finally
 			{
@@ -231,9 +231,9 @@ namespace XTRemote.Log
 			try
 			{
 				if (overwrite || !File.Exists(filename))
-					File.WriteAllLines(filename, ((IEnumerable<Logentry>)logentryArray).Select<Logentry, string>((Func<Logentry, string>)(n => n.ToString())).ToArray<string>());
+					File.WriteAllLines(filename, logentryArray.Select(n => n.ToString()).ToArray());
 				else
-					File.AppendAllLines(filename, (IEnumerable<string>)((IEnumerable<Logentry>)logentryArray).Select<Logentry, string>((Func<Logentry, string>)(n => n.ToString())).ToArray<string>());
+					File.AppendAllLines(filename, logentryArray.Select(n => n.ToString()).ToArray());
 			}
 			catch
 			{
@@ -243,12 +243,12 @@ namespace XTRemote.Log
 		}
 		private bool SaveAsXmlInternal(string filename, bool overwrite)
 		{
-			Logentry[] logentryArray = (Logentry[])null;
-			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200.0));
+			Logentry[] logentryArray = null;
+			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200));
 			try
 			{
 				if (lockTaken)
-					logentryArray = entries.ToArray<Logentry>();
+					logentryArray = entries.ToArray();
 			}
 			finally
 			{
@@ -265,20 +265,20 @@ namespace XTRemote.Log
 			{
 				try
 				{
-					object obj = (object)null;
-					string @string = File.ReadAllText(filename);
-					using (MemoryStream memoryStream = new MemoryStream(Encoding.GetBytes(@string)))
-						obj = xml.Deserialize((Stream)memoryStream);
+					object obj;
+					string text = File.ReadAllText(filename);
+					using (MemoryStream memoryStream = new MemoryStream(Encoding.GetBytes(text)))
+						obj = xml.Deserialize(memoryStream);
 					XmlLogfile xmlLogfile = obj as XmlLogfile;
 					if (xmlLogfile != null)
-						logentryArray = xmlLogfile.LogEntries.Select<XmlLogfile.XmlLogentry, Logentry>((Func<XmlLogfile.XmlLogentry, Logentry>)(n => new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), n.Type), DateTime.Parse(n.Date, (IFormatProvider)CultureInfo.InvariantCulture), n.Message))).Concat<Logentry>((IEnumerable<Logentry>)logentryArray).ToArray<Logentry>();
+						logentryArray = xmlLogfile.LogEntries.Select(n => new Logentry((LogentryType)Enum.Parse(typeof(LogentryType), n.Type), DateTime.Parse(n.Date, CultureInfo.InvariantCulture), n.Message)).Concat(logentryArray).ToArray();
 				}
 				catch
 				{
 					return false;
 				}
 			}
-			XmlLogfile o = new XmlLogfile((IEnumerable<Logentry>)logentryArray);
+			XmlLogfile o = new XmlLogfile(logentryArray);
 			try
 			{
 				using (MemoryStream memoryStream = new MemoryStream())
@@ -289,13 +289,11 @@ namespace XTRemote.Log
 					settings.IndentChars = "\t";
 					settings.NewLineChars = Environment.NewLine;
 					settings.ConformanceLevel = ConformanceLevel.Document;
-					string s;
 					// Serialized into memory first, so a serializer failure leaves the file
 					// untouched.
-					using (XmlWriter xmlWriter = XmlWriter.Create((Stream)memoryStream, settings))
-						xml.Serialize(xmlWriter, (object)o);
-					s = Encoding.GetString(memoryStream.ToArray());
-					File.WriteAllText(filename, s);
+					using (XmlWriter xmlWriter = XmlWriter.Create(memoryStream, settings))
+						xml.Serialize(xmlWriter, o);
+					File.WriteAllText(filename, Encoding.GetString(memoryStream.ToArray()));
 				}
 			}
 			catch
@@ -306,12 +304,12 @@ namespace XTRemote.Log
 		}
 		private bool SaveAsBinaryInternal(string filename, bool overwrite)
 		{
-			Logentry[] logentryArray = (Logentry[])null;
-			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200.0));
+			Logentry[] logentryArray = null;
+			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200));
 			try
 			{
 				if (lockTaken)
-					logentryArray = entries.ToArray<Logentry>();
+					logentryArray = entries.ToArray();
 			}
 			finally
 			{
@@ -325,18 +323,18 @@ namespace XTRemote.Log
 			{
 				try
 				{
-					object obj = (object)null;
+					object obj;
 					using (FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.None))
 					{
 						BinaryFormatter binaryFormatter = new BinaryFormatter();
 						binaryFormatter.Binder = new LogentryBinder();
-						obj = binaryFormatter.Deserialize((Stream)fileStream);
+						obj = binaryFormatter.Deserialize(fileStream);
 					}
 					// The existing file must hold a Logentry array; otherwise false is returned
 					// and it is not overwritten.
-					if (!(obj is Logentry[] logentryArray1))
+					if (!(obj is Logentry[] existing))
 						return false;
-					logentryArray = ((IEnumerable<Logentry>)logentryArray1).Concat<Logentry>((IEnumerable<Logentry>)logentryArray).ToArray<Logentry>();
+					logentryArray = existing.Concat(logentryArray).ToArray();
 				}
 				catch
 				{
@@ -350,7 +348,7 @@ namespace XTRemote.Log
 				using (FileStream fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
 				{
 					BinaryFormatter binaryFormatter = new BinaryFormatter();
-					binaryFormatter.Serialize((Stream)fileStream, (object)logentryArray);
+					binaryFormatter.Serialize(fileStream, logentryArray);
 					fileStream.Flush(true);
 				}
 			}
@@ -367,7 +365,7 @@ namespace XTRemote.Log
 				return;
 			isDisposed = true;
 			syncLock.Dispose();
-			syncLock = (ReaderWriterLockSlim)null;
+			syncLock = null;
 		}
 
 		private sealed class LogentryBinder : SerializationBinder

@@ -163,7 +163,7 @@ namespace XTRemote.Log
                 switch (args.Action)
                 {
                     case NotifyCollectionChangedAction.Add:
-                        // NewLogenty is raised by LogInternal.AddInternal for every new entry.
+                        // NewLogentry is raised by LogInternal.AddInternal for every new entry.
                         foreach (Logentry item in args.NewItems)
                             if (item.Type >= this.maximumFilterLevel)
                                 this.filtered.Add(item);

@@ -27,7 +27,7 @@ namespace XTRemote.Log
 		/// <summary>
 		/// Occurs when a new log entry was added using one of the Add method overloads.
 		/// </summary>
-		public static event LogentryEventHandler NewLogenty;
+		public static event LogentryEventHandler NewLogentry;
 		/// <summary>
 		/// Gets all <see cref="Logentry"/> objects tracked by the <see cref="Logger"/> instance.
 		/// </summary>
@@ -76,7 +76,7 @@ namespace XTRemote.Log
 		{
 			// Formatting uses the invariant culture, and stray braces in formatText throw
 			// FormatException before anything is logged.
-			LogInternal.Add(new Logentry(string.Format((IFormatProvider)CultureInfo.InvariantCulture, formatText, args), LogentryType.Information));
+			LogInternal.Add(new Logentry(string.Format(CultureInfo.InvariantCulture, formatText, args), LogentryType.Information));
 		}
 		/// <summary>
 		/// Adds a new log entry to the collection
@@ -84,7 +84,7 @@ namespace XTRemote.Log
 		/// <param name="type">The type of the log entry.</param>
 		public static void Add(LogentryType type, string formatText, params object[] args)
 		{
-			LogInternal.Add(new Logentry(string.Format((IFormatProvider)CultureInfo.InvariantCulture, formatText, args), type));
+			LogInternal.Add(new Logentry(string.Format(CultureInfo.InvariantCulture, formatText, args), type));
 		}
 		/// <summary>
 		/// Adds the text representation of the specified <see cref="Exception"/> object to the log.
@@ -100,7 +100,7 @@ namespace XTRemote.Log
 		/// </summary>
 		public static void Debug(string formatText, params object[] args)
 		{
-			LogInternal.Add(new Logentry(string.Format((IFormatProvider)CultureInfo.InvariantCulture, formatText, args), LogentryType.Debug));
+			LogInternal.Add(new Logentry(string.Format(CultureInfo.InvariantCulture, formatText, args), LogentryType.Debug));
 		}
 		/// <summary>
 		/// Clears the log.
@@ -173,13 +173,13 @@ namespace XTRemote.Log
 			// An exception from a handler is swallowed, and the remaining handlers still run.
 			try
 			{
-				LogentryEventHandler newLogenty = NewLogenty;
-				if (newLogenty == null)
+				LogentryEventHandler newLogentry = NewLogentry;
+				if (newLogentry == null)
 					return;
 				// Handlers are called one by one. A handler whose target is a WPF object owned by
 				// another thread runs synchronously on that object's dispatcher at DataBind
 				// priority. It is skipped if that dispatcher is shutting down.
-				foreach (LogentryEventHandler eventHandler in newLogenty.GetInvocationList())
+				foreach (LogentryEventHandler eventHandler in newLogentry.GetInvocationList())
 				{
 					try
 					{
@@ -187,7 +187,7 @@ namespace XTRemote.Log
 						{
 							Dispatcher dispatcher = target.Dispatcher;
 							if (dispatcher != null && !dispatcher.HasShutdownStarted && !dispatcher.HasShutdownFinished)
-								dispatcher.Invoke(DispatcherPriority.DataBind, (Delegate)eventHandler, (object)args);
+								dispatcher.Invoke(DispatcherPriority.DataBind, eventHandler, args);
 						}
 						else
 							eventHandler(args);

@@ -18,13 +18,13 @@ namespace XTRemote.Log
 		/// </summary>
 		[XmlArray("Logentries")]
 		[XmlArrayItem("Entry")]
-		public XmlLogfile.XmlLogentry[] LogEntries;
+		public XmlLogentry[] LogEntries;
 		/// <summary>
 		/// XmlSerializer needs this constructor. It starts empty so LogEntries is never null.
 		/// </summary>
 		public XmlLogfile()
 		{
-			LogEntries = Array.Empty<XmlLogfile.XmlLogentry>();
+			LogEntries = Array.Empty<XmlLogentry>();
 		}
 		/// <summary>
 		/// A null sequence gives an empty file. Dates are written with the invariant culture so
@@ -32,13 +32,12 @@ namespace XTRemote.Log
 		/// </summary>
 		public XmlLogfile(IEnumerable<Logentry> entries = null)
 		{
-			Logentry[] array = (entries ?? Array.Empty<Logentry>()).ToArray<Logentry>();
-			LogEntries = array.Select<Logentry, XmlLogfile.XmlLogentry>((Func<Logentry, XmlLogfile.XmlLogentry>)(e => new XmlLogfile.XmlLogentry()
+			LogEntries = (entries ?? Array.Empty<Logentry>()).Select(e => new XmlLogentry()
 			{
 				Type = e.Type.ToString(),
-				Date = e.Date.ToString((IFormatProvider)CultureInfo.InvariantCulture),
+				Date = e.Date.ToString(CultureInfo.InvariantCulture),
 				Message = e.Message
-			})).ToArray<XmlLogfile.XmlLogentry>();
+			}).ToArray();
 		}
 
 		/// <summary>
