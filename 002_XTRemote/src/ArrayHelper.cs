@@ -14,7 +14,7 @@ internal static class ArrayHelper {
 		int length = keys.Length;
 
 		if (length > 1) {
-			IComparer comparer1 = comparer ?? Comparer.Default;
+			IComparer keyComparer = comparer ?? Comparer.Default;
 			// Items follow their keys through this dictionary, so a duplicate or null key throws
 			// here, before either array is changed.
 			Dictionary<object, object> dictionary = new(length);
@@ -22,10 +22,10 @@ internal static class ArrayHelper {
 			for (int index = 0; index < length; ++index)
 				dictionary.Add(keys.GetValue(index), items.GetValue(index));
 
-			System.Array.Sort(keys, comparer1);
+			System.Array.Sort(keys, keyComparer);
 
-			for (int z = 0; z < length; ++z)
-				items.SetValue(dictionary[keys.GetValue(z)], z);
+			for (int index = 0; index < length; ++index)
+				items.SetValue(dictionary[keys.GetValue(index)], index);
 		}
 	}
 }

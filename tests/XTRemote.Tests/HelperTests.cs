@@ -85,7 +85,7 @@ namespace XTRemote.Tests
         {
             internal readonly List<string> Items = new List<string>();
 
-            protected override void OnDequeque(string item)
+            protected override void OnDequeue(string item)
             {
                 Thread.Sleep(10);
                 lock (Items) Items.Add(item);

@@ -11,21 +11,21 @@ namespace XTRemote.Collections
 	{
 		protected readonly object lockObj = new object();
 		protected readonly EventWaitHandle waitHandle = new AutoResetEvent(false);
-		protected readonly Queue<T> queque = new Queue<T>();
+		protected readonly Queue<T> queue = new Queue<T>();
 		private readonly object awaiterLock = new object();
 		protected ProducerConsumerQueue()
 		{
-			// One pool thread consumes for the queue's whole lifetime, so OnDequeque runs one item
+			// One pool thread consumes for the queue's whole lifetime, so OnDequeue runs one item
 			// at a time in enqueue order.
 			ThreadPool.QueueUserWorkItem(Work, null);
 		}
 		public virtual void Enqueue(T item)
 		{
 			lock (lockObj)
-				queque.Enqueue(item);
+				queue.Enqueue(item);
 			waitHandle.Set();
 		}
-		protected abstract void OnDequeque(T item);
+		protected abstract void OnDequeue(T item);
 		public virtual void Dispose()
 		{
 			lock (awaiterLock)
@@ -51,30 +51,30 @@ namespace XTRemote.Collections
 		{
 			try
 			{
-				T closeItem;
+				T item;
 				while (true)
 				{
-					closeItem = default;
+					item = default;
 					lock (lockObj)
 					{
 						// With an empty queue the worker waits on the auto-reset event that
 						// Enqueue sets.
-						if (queque.Count > 0)
+						if (queue.Count > 0)
 						{
-							closeItem = queque.Dequeue();
-							if (closeItem == null)
+							item = queue.Dequeue();
+							if (item == null)
 								return;
 						}
 					}
-					if (closeItem != null)
-						OnDequeque(closeItem);
+					if (item != null)
+						OnDequeue(item);
 					else
 						waitHandle.WaitOne();
 				}
 			}
 			finally
 			{
-				// Signals Dispose even if OnDequeque threw. No lock here: Dispose holds awaiterLock
+				// Signals Dispose even if OnDequeue threw. No lock here: Dispose holds awaiterLock
 				// while it waits for this signal.
 				awaiter?.Signal();
 			}

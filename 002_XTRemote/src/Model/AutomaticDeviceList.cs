@@ -58,7 +58,7 @@ namespace XTRemote.Model
                         {
                             foreach (DeviceModel d in InternalList)
                             {
-                                d.StartLifecyle(timer.Dispatcher, (int)interval.TotalMilliseconds);
+                                d.StartLifecycle(timer.Dispatcher, (int)interval.TotalMilliseconds);
                             }
                         }
                     }
@@ -233,7 +233,7 @@ namespace XTRemote.Model
                     // Unsubscribe before disposing the seeker so it cannot call back into this
                     // list.
                     this.seeker.NewDeviceResponse -= OnNewDeviceResponse;
-                    ((IDisposable)this.seeker).Dispose();
+                    this.seeker.Dispose();
                     this.seeker = null;
                 }
 

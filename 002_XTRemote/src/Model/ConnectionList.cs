@@ -39,7 +39,7 @@ namespace XTRemote.Model
         private ConnectionList(InternalConnectionList list) : base(list)
         {
             this.list = list;
-            this.list.CollectionChanged += fn;
+            this.list.CollectionChanged += OnListCollectionChanged;
         }
         #endregion ctor
 
@@ -177,7 +177,7 @@ namespace XTRemote.Model
                 for (int i = 0; i < items.Length; i++)
                 {
                     // A null MAC falls back to the text of Core.MAC.Empty before parsing.
-                    if ((items[i].mac ?? Core.MAC.Empty.ToString()) is var vmac && Core.MAC.TryParse(vmac, out var mac))
+                    if ((items[i].mac ?? Core.MAC.Empty.ToString()) is var text && Core.MAC.TryParse(text, out var mac))
                         list.Add(new Connection(items[i].name ?? string.Empty, mac, items[i].username ?? string.Empty, items[i].password ?? string.Empty, items[i].xmppPassword ?? string.Empty));
                 }
             }
@@ -288,8 +288,8 @@ namespace XTRemote.Model
         }
         #endregion InternalConnectionList
 
-        #region fn
-        private void fn(object s, NotifyCollectionChangedEventArgs e) => InvokeCollectionChanged(e);
-        #endregion fn
+        #region OnListCollectionChanged
+        private void OnListCollectionChanged(object s, NotifyCollectionChangedEventArgs e) => InvokeCollectionChanged(e);
+        #endregion OnListCollectionChanged
     }
 }

@@ -75,7 +75,7 @@ namespace XTRemote.Model
         /// Calls Update at the given interval on the dispatcher's thread, replacing an earlier
         /// lifecycle.
         /// </summary>
-        public void StartLifecyle(Dispatcher dispatcher, int milliseconds)
+        public void StartLifecycle(Dispatcher dispatcher, int milliseconds)
         {
             timer?.Stop();
             timer = new DispatcherTimer(TimeSpan.FromMilliseconds(milliseconds), DispatcherPriority.Background, (s, e) => _ = Update(false), dispatcher);

@@ -51,7 +51,7 @@ namespace XTRemote.Server
             /// <summary>
             /// A failed send is logged, so the queue goes on with the next message.
             /// </summary>
-            protected override void OnDequeque(Message item)
+            protected override void OnDequeue(Message item)
             {
                 try
                 {
