@@ -368,8 +368,8 @@ namespace XTRemote.Core
             // to 90 probes, each with a 500 ms timeout followed by a 500 ms pause. The calling
             // thread blocks for up to about 135 s in all.
             Thread.Sleep(45000);
-            var timeout = 90;
-            var flasherResult = string.Format(CultureInfo.InvariantCulture, "http://{0}/", ip.ToString());
+            var attempts = 90;
+            var probeUrl = string.Format(CultureInfo.InvariantCulture, "http://{0}/", ip.ToString());
 
             using (var webclient = new TimeoutWebClient
                    {
@@ -377,12 +377,12 @@ namespace XTRemote.Core
                    })
             {
                 // The index is unused; only the count of 90 attempts matters.
-                foreach (var i in Enumerable.Range(0, timeout).Reverse())
+                foreach (var i in Enumerable.Range(0, attempts).Reverse())
                 {
                     try
                     {
                         // Any non-null body counts as the device being back.
-                        if (webclient.DownloadString(flasherResult) != null)
+                        if (webclient.DownloadString(probeUrl) != null)
                         {
                             Logger.Add(LogentryType.Information, "{0} processed successfully", ip.ToString());
                             return true;
@@ -406,68 +406,68 @@ namespace XTRemote.Core
 
             return false;
         }
-    
-    /// <summary>
-    /// Structure for HTTP-Post-Files
-    /// </summary>
-    public class FileParameter
-    {
-        /// <summary>
-        /// File-Content
-        /// </summary>
-        public byte[] File { get; set; }
 
         /// <summary>
-        /// filename
+        /// Structure for HTTP-Post-Files
         /// </summary>
-        public string FileName { get; set; }
-
-        /// <summary>
-        /// Contenttype
-        /// </summary>
-        public string ContentType { get; set; }
-
-        /// <summary>
-        /// Initializes a new instance of the <see cref="FileParameter"/> class.
-        /// </summary>
-        /// <param name="file">File-Content</param>
-        public FileParameter(byte[] file)
-            : this(file, null)
+        public class FileParameter
         {
+            /// <summary>
+            /// File-Content
+            /// </summary>
+            public byte[] File { get; set; }
+
+            /// <summary>
+            /// filename
+            /// </summary>
+            public string FileName { get; set; }
+
+            /// <summary>
+            /// Contenttype
+            /// </summary>
+            public string ContentType { get; set; }
+
+            /// <summary>
+            /// Initializes a new instance of the <see cref="FileParameter"/> class.
+            /// </summary>
+            /// <param name="file">File-Content</param>
+            public FileParameter(byte[] file)
+                : this(file, null)
+            {
+            }
+
+            /// <summary>
+            /// Initializes a new instance of the <see cref="FileParameter"/> class.
+            /// </summary>
+            /// <param name="file">File-Content</param>
+            /// <param name="filename">Filename</param>
+            public FileParameter(byte[] file, string filename)
+                : this(file, filename, null)
+            {
+            }
+
+            /// <summary>
+            /// Initializes a new instance of the <see cref="FileParameter"/> class.
+            /// </summary>
+            /// <param name="file">File-Content</param>
+            /// <param name="filename">Filename</param>
+            /// <param name="contentType">Contenttype</param>
+            public FileParameter(byte[] file, string filename, string contentType)
+            {
+                // A null FileName or ContentType is replaced when the form is built, so both may stay
+                // null.
+                File = file;
+                FileName = filename;
+                ContentType = contentType;
+            }
         }
 
-        /// <summary>
-        /// Initializes a new instance of the <see cref="FileParameter"/> class.
-        /// </summary>
-        /// <param name="file">File-Content</param>
-        /// <param name="filename">Filename</param>
-        public FileParameter(byte[] file, string filename)
-            : this(file, filename, null)
+        private static bool TryGetToken(Uri uri, NetworkCredential credential, out string token)
         {
-        }
-
-        /// <summary>
-        /// Initializes a new instance of the <see cref="FileParameter"/> class.
-        /// </summary>
-        /// <param name="file">File-Content</param>
-        /// <param name="filename">Filename</param>
-        /// <param name="contentType">Contenttype</param>
-        public FileParameter(byte[] file, string filename, string contentType)
-        {
-            // A null FileName or ContentType is replaced when the form is built, so both may stay
-            // null.
-            File = file;
-            FileName = filename;
-            ContentType = contentType;
-        }
-    }
-
-    private static bool TryGetToken(Uri uri, NetworkCredential credential, out string token)
-    {
-        // The token is fetched from /action/tokenGet on the same scheme, host and port, using the
-        // given credentials.
-        token = null;
-        var uriBuilder = new UriBuilder(uri.Scheme, uri.Host, uri.Port, "/action/tokenGet");
+            // The token is fetched from /action/tokenGet on the same scheme, host and port, using the
+            // given credentials.
+            token = null;
+            var uriBuilder = new UriBuilder(uri.Scheme, uri.Host, uri.Port, "/action/tokenGet");
             var postUri = uriBuilder.Uri;
 
             var request = WebRequest.CreateHttp(postUri);
@@ -553,7 +553,7 @@ namespace XTRemote.Core
                 }
 
                 // A relative URL or a non-HTTP scheme ends here with an exception, before any I/O.
-                if (!Uri.TryCreate(postUrl, UriKind.Absolute, out var absolutUri) || !(WebRequest.Create(absolutUri) is HttpWebRequest request))
+                if (!Uri.TryCreate(postUrl, UriKind.Absolute, out var absoluteUri) || !(WebRequest.Create(absoluteUri) is HttpWebRequest request))
                 {
                     throw new NullReferenceException("Request is not a http request.");
                 }
@@ -615,18 +615,18 @@ namespace XTRemote.Core
                 {
                     // Parts are separated by CRLF, and the footer starts with CRLF to end the last
                     // part. With an empty dictionary the body is just "\r\n--B--\r\n".
-                    bool needsCLRF = false;
+                    bool needsCRLF = false;
 
                     foreach (var param in postParameters)
                     {
                         // Add a CRLF to allow multiple parameters to be added.
                         // Skip it on the first parameter, add it to subsequent parameters.
-                        if (needsCLRF)
+                        if (needsCRLF)
                         {
                             formDataStream.Write(encoding.GetBytes("\r\n"), 0, encoding.GetByteCount("\r\n"));
                         }
 
-                        needsCLRF = true;
+                        needsCRLF = true;
 
                         if (param.Value is FileParameter)
                         {
@@ -664,7 +664,8 @@ namespace XTRemote.Core
         {
             // 10 s timeout, no proxy and no cache. A WebException gives null; other exceptions are
             // rethrown.
-            string response = null; using (var webClient = new TimeoutWebClient { Credentials = (credential ?? Constants.NetworkCredential), CachePolicy = cachePolicy, Timeout = 10000, Proxy = null })
+            string response = null;
+            using (var webClient = new TimeoutWebClient { Credentials = (credential ?? Constants.NetworkCredential), CachePolicy = cachePolicy, Timeout = 10000, Proxy = null })
             {
                 try
                 {
@@ -674,10 +675,6 @@ namespace XTRemote.Core
                 {
                     Logger.Add(LogentryType.Debug, $"DownloadString failed.{Environment.NewLine}" + "{0}", e.ToString());
                     return null;
-                }
-                catch
-                {
-                    throw;
                 }
             }
             return response;
