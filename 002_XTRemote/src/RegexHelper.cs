@@ -91,39 +91,39 @@ namespace XTRemote
 
             Placeholder = placeholder;
 
-            // num counts placeholders and becomes GroupCount. Each placeholder turns into the
-            // named group "1", "2", ... in order of appearance.
-            int num = 0;
+            // groupCount counts placeholders and becomes GroupCount. Each placeholder turns into
+            // the named group "1", "2", ... in order of appearance.
+            int groupCount = 0;
             int startIndex = 0;
-            int num2;
-            string text = "";
+            int placeholderIndex;
+            string pattern = "";
             // Example "abc §x§-s": "abc " is escaped to "abc\s", then "§x" gives (?<1>[^x]*), then
             // "x§-" gives "x" and (?<2>[^-]*), and "-s" is the remainder.
-            while ((num2 = searchPattern.IndexOf(placeholder, startIndex)) > -1)
+            while ((placeholderIndex = searchPattern.IndexOf(placeholder, startIndex)) > -1)
             {
-                text += ReplaceChars(searchPattern.Substring(startIndex, num2 - startIndex));
+                pattern += ReplaceChars(searchPattern.Substring(startIndex, placeholderIndex - startIndex));
                 // The character after the placeholder bounds the group, which captures everything
                 // up to it.
-                ++num2;
+                ++placeholderIndex;
                 // A placeholder at the end of the pattern has no bounding character and captures
                 // the rest of the input.
-                text += num2 < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (num = num + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (num = num + 1).ToString());
+                pattern += placeholderIndex < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (++groupCount).ToString(), ReplaceChars(new string(new char[1] { searchPattern[placeholderIndex] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (++groupCount).ToString());
                 // startIndex points at the bounding character, not past it. That character is
                 // therefore also emitted as a literal on the next pass, and the match must contain
                 // it.
-                startIndex = num2;
+                startIndex = placeholderIndex;
             }
-            if (startIndex < searchPattern.Length) { text += ReplaceChars(searchPattern.Substring(startIndex)); }
+            if (startIndex < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(startIndex)); }
             // Result for "Price: § Euro": \w*Price:\s(?<1>[^\s]*)\sEuro\w*
-            text = string.Format(CultureInfo.InvariantCulture, "{1}{0}{1}", text, AnyString);
+            pattern = string.Format(CultureInfo.InvariantCulture, "{1}{0}{1}", pattern, AnyString);
             OriginalPattern = searchPattern;
             MaxMatchCount = maxMatchCount;
-            GroupCount = num;
-            Pattern = text;
+            GroupCount = groupCount;
+            Pattern = pattern;
             // With ExplicitCapture only the named groups capture. Groups[i + 1] is then the value
             // of the (i + 1)-th placeholder. IgnoreCase makes the literal text match regardless of
             // case.
-            rx = new Regex(text, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled | RegexOptions.Singleline);
+            rx = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled | RegexOptions.Singleline);
         }
 
         /// <summary>
@@ -142,18 +142,18 @@ namespace XTRemote
             if (string.IsNullOrEmpty(inputString)) { throw new ArgumentNullException(nameof(inputString)); }
             if (maximumResults < 1) { throw new ArgumentOutOfRangeException(nameof(maximumResults)); }
             if (startIndex < 0) { throw new ArgumentOutOfRangeException(nameof(startIndex)); }
-            // An empty inputString is rejected above as well, so text is never empty.
+            // An empty inputString is rejected above as well, so input is never empty.
             if (startIndex >= inputString.Length) { throw new ArgumentOutOfRangeException(nameof(startIndex), "Index is greater than length of 'inputString'."); }
 
-            string text = inputString.Substring(startIndex);
+            string input = inputString.Substring(startIndex);
             // int.MaxValue means "not given", so the instance MaxMatchCount applies. A caller
             // cannot pass int.MaxValue to lift a lower MaxMatchCount.
-            int num = maximumResults == int.MaxValue ? MaxMatchCount : maximumResults;
+            int maxResults = maximumResults == int.MaxValue ? MaxMatchCount : maximumResults;
             List<string[]> list = new List<string[]>();
             // int.MaxValue on both sides means no limit, so every match is collected.
-            if (num == int.MaxValue)
+            if (maxResults == int.MaxValue)
             {
-                Match match = rx.Match(text);
+                Match match = rx.Match(input);
                 while (match.Success)
                 {
                     // With no placeholders GroupCount is 0, and each match yields an empty array.
@@ -169,13 +169,14 @@ namespace XTRemote
             }
             else
             {
-                Match match = rx.Match(text);
-                // Stops at num results or when no further match exists, whichever comes first.
-                for (int j = 0; match.Success && j < num; match = match.NextMatch(), j++)
+                Match match = rx.Match(input);
+                // Stops at maxResults results or when no further match exists, whichever comes
+                // first.
+                for (int j = 0; match.Success && j < maxResults; match = match.NextMatch(), j++)
                 {
-                    string[] array2 = new string[GroupCount];
-                    for (int k = 0; k < GroupCount; k++) { array2[k] = match.Groups[k + 1].Value; }
-                    list.Add(array2);
+                    string[] array = new string[GroupCount];
+                    for (int i = 0; i < GroupCount; i++) { array[i] = match.Groups[i + 1].Value; }
+                    list.Add(array);
                 }
                 return list.AsReadOnly();
             }
@@ -200,12 +201,12 @@ namespace XTRemote
             if (startIndex < 0) { throw new ArgumentOutOfRangeException(nameof(startIndex)); }
             if (startIndex >= inputString.Length) { throw new ArgumentOutOfRangeException(nameof(startIndex), "Index is greater than length of 'inputString'."); }
 
-            string inputString2 = inputString.Substring(startIndex);
+            string input = inputString.Substring(startIndex);
             // Same fallback to MaxMatchCount as in GetResults.
             int maxResults = maximumResults == int.MaxValue ? MaxMatchCount : maximumResults;
             if (maxResults == int.MaxValue)
             {
-                Match m = rx.Match(inputString2);
+                Match m = rx.Match(input);
                 while (m.Success)
                 {
                     string[] arrResult = new string[GroupCount];
@@ -218,7 +219,7 @@ namespace XTRemote
             }
             else
             {
-                Match m = rx.Match(inputString2);
+                Match m = rx.Match(input);
                 for (int j = 0; m.Success && j < maxResults; j++)
                 {
                     string[] arrResult = new string[GroupCount];
@@ -258,33 +259,33 @@ namespace XTRemote
 
             // Captured values come from the substring. Text before startIndex cannot take part in
             // any match.
-            string text = inputString.Substring(startIndex);
+            string input = inputString.Substring(startIndex);
             List<string[]> list = new List<string[]>();
-            int num = 0;
-            int startIndex2 = 0;
-            int num2;
+            int groupCount = 0;
+            int patternIndex = 0;
+            int placeholderIndex;
             string pattern = "";
-            while ((num2 = searchPattern.IndexOf(placeholder, startIndex2)) > -1)
+            while ((placeholderIndex = searchPattern.IndexOf(placeholder, patternIndex)) > -1)
             {
-                pattern += ReplaceChars(searchPattern.Substring(startIndex2, num2 - startIndex2));
-                ++num2;
-                pattern += num2 < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (num = num + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (num = num + 1).ToString());
-                startIndex2 = num2;
+                pattern += ReplaceChars(searchPattern.Substring(patternIndex, placeholderIndex - patternIndex));
+                ++placeholderIndex;
+                pattern += placeholderIndex < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (++groupCount).ToString(), ReplaceChars(new string(new char[1] { searchPattern[placeholderIndex] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (++groupCount).ToString());
+                patternIndex = placeholderIndex;
             }
-            if (startIndex2 < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(startIndex2)); }
+            if (patternIndex < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(patternIndex)); }
             pattern = string.Format(CultureInfo.InvariantCulture, "{1}{0}{1}", pattern, AnyString);
             // Built per call without RegexOptions.Compiled, because this regex is not reused after
             // the call.
-            Regex rxTemp = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Singleline);
+            Regex regex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Singleline);
             // Unlike the instance methods, there is no MaxMatchCount here. int.MaxValue simply
             // means no limit.
             if (maximumResults == int.MaxValue)
             {
-                Match match = rxTemp.Match(text);
+                Match match = regex.Match(input);
                 while (match.Success)
                 {
-                    string[] array = new string[num];
-                    for (int i = 0; i < num; i++) { array[i] = match.Groups[i + 1].Value; }
+                    string[] array = new string[groupCount];
+                    for (int i = 0; i < groupCount; i++) { array[i] = match.Groups[i + 1].Value; }
 
                     list.Add(array);
                     match = match.NextMatch();
@@ -293,12 +294,12 @@ namespace XTRemote
             }
             else
             {
-                Match match = rxTemp.Match(text);
+                Match match = regex.Match(input);
                 for (int j = 0; match.Success && j < maximumResults; match = match.NextMatch(), j++)
                 {
-                    string[] array2 = new string[num];
-                    for (int k = 0; k < num; k++) { array2[k] = match.Groups[k + 1].Value; }
-                    list.Add(array2);
+                    string[] array = new string[groupCount];
+                    for (int i = 0; i < groupCount; i++) { array[i] = match.Groups[i + 1].Value; }
+                    list.Add(array);
                 }                  
                 return list.AsReadOnly();
             }
@@ -328,39 +329,39 @@ namespace XTRemote
             if (searchPattern.StartsWith($"{placeholder}", StringComparison.Ordinal)) { throw new Exception("The pattern may not start with a placeholder."); }
             if (new List<char>(PlaceholderInvalidChars.ToCharArray()).Contains(placeholder)) { throw new ArgumentException("The placeholder is a invalid char."); }
 
-            string inputString2 = inputString.Substring(startIndex);
-            int numGroups = 0;
-            int startIndex2 = 0;
-            int num2;
+            string input = inputString.Substring(startIndex);
+            int groupCount = 0;
+            int patternIndex = 0;
+            int placeholderIndex;
             string pattern = "";
-            while ((num2 = searchPattern.IndexOf(placeholder, startIndex2)) > -1)
+            while ((placeholderIndex = searchPattern.IndexOf(placeholder, patternIndex)) > -1)
             {
-                pattern += ReplaceChars(searchPattern.Substring(startIndex2, num2 - startIndex2));
-                ++num2;
-                pattern += num2 < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (numGroups = numGroups + 1).ToString(), ReplaceChars(new string(new char[1] { searchPattern[num2] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (numGroups = numGroups + 1).ToString());
-                startIndex2 = num2;
+                pattern += ReplaceChars(searchPattern.Substring(patternIndex, placeholderIndex - patternIndex));
+                ++placeholderIndex;
+                pattern += placeholderIndex < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (++groupCount).ToString(), ReplaceChars(new string(new char[1] { searchPattern[placeholderIndex] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (++groupCount).ToString());
+                patternIndex = placeholderIndex;
             }
-            if (startIndex2 < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(startIndex2)); }
+            if (patternIndex < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(patternIndex)); }
             pattern = string.Format(CultureInfo.InvariantCulture, "{1}{0}{1}", pattern, AnyString);
-            Regex rxTemp = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Singleline);
+            Regex regex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Singleline);
             if (maximumResults == int.MaxValue)
             {
-                Match m = rxTemp.Match(inputString2);
+                Match m = regex.Match(input);
                 while (m.Success)
                 {
-                    string[] arrResult = new string[numGroups];
-                    for (int i = 0; i < numGroups; i++) { arrResult[i] = m.Groups[i + 1].Value; }
+                    string[] arrResult = new string[groupCount];
+                    for (int i = 0; i < groupCount; i++) { arrResult[i] = m.Groups[i + 1].Value; }
                     yield return arrResult;
                     m = m.NextMatch();
                 }
             }
             else
             {
-                Match m = rxTemp.Match(inputString2);
+                Match m = regex.Match(input);
                 for (int i = 0; m.Success && i < maximumResults; i++)
                 {
-                    string[] arrResult = new string[numGroups];
-                    for (int j = 0; j < numGroups; j++) { arrResult[j] = m.Groups[j + 1].Value; }
+                    string[] arrResult = new string[groupCount];
+                    for (int j = 0; j < groupCount; j++) { arrResult[j] = m.Groups[j + 1].Value; }
                     yield return arrResult;
                     m = m.NextMatch();
                 }
