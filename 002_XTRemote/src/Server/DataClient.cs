@@ -360,9 +360,9 @@ namespace XTRemote.Server
             if (handler != null)
             {
                 // Thread-safe invocation of handlers (also handlers with synchronization context)
-                var invokations = handler.GetInvocationList();
+                var invocations = handler.GetInvocationList();
                 var args = new TokenChangedEventArgs(token);
-                foreach (TokenChangedEventHandler singlecastHandler in invokations)
+                foreach (TokenChangedEventHandler singlecastHandler in invocations)
                 {
                     if (singlecastHandler.Target is DispatcherObject dispatcherObject &&
                         !dispatcherObject.CheckAccess())
@@ -384,9 +384,9 @@ namespace XTRemote.Server
             if (handler != null)
             {
                 // Thread-safe invocation of handlers (also handlers with synchronization context)
-                var invokations = handler.GetInvocationList();
+                var invocations = handler.GetInvocationList();
                 var args = new ExceptionThrownEventArgs(exception);
-                foreach (ExceptionThrownEventHandler singlecastHandler in invokations)
+                foreach (ExceptionThrownEventHandler singlecastHandler in invocations)
                 {
                     if (singlecastHandler.Target is DispatcherObject dispatcherObject &&
                         !dispatcherObject.CheckAccess())

@@ -74,7 +74,7 @@ namespace XTRemote.Server
         /// </summary>
         public bool RewriteReferer { get; internal set; }
         /// <summary>
-        /// 当前服务使用的认证方式
+        /// The access policy the current session uses.
         /// </summary>
         internal XTPolicy Policy { get; set; }
         /// <summary>
@@ -166,14 +166,14 @@ namespace XTRemote.Server
                 }
                 else
                 {
-                    string url2 = this.TargetUrl.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped) + this.targetPath.TrimEnd('/');
+                    string targetBase = this.TargetUrl.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped) + this.targetPath.TrimEnd('/');
                     using (HttpRequestMessage proxyRequest = new HttpRequestMessage(
-                      new HttpMethod(context.Request.HttpMethod), url2 + url))
+                      new HttpMethod(context.Request.HttpMethod), targetBase + url))
                     {
                         proxyRequest.Version = context.Request.ProtocolVersion;
                         if (context.Request.HasEntityBody)
                             proxyRequest.Content = new StreamContent(context.Request.InputStream);
-                        string hsot = null;
+                        string requestHost = null;
                         foreach (string requestHeader in context.Request.Headers)
                         {
                             string headerValue = context.Request.Headers[requestHeader];
@@ -196,7 +196,7 @@ namespace XTRemote.Server
                                     isContentHeader = true;
                                     break;
                                 case "Host":
-                                    hsot = headerValue;
+                                    requestHost = headerValue;
                                     if (this.RewriteHost)
                                         headerValue = string.Format("{0}:{1}", this.TargetUrl.Host, this.TargetUrl.Port);
                                     break;
@@ -248,7 +248,7 @@ namespace XTRemote.Server
                                         context.Response.Headers.Add(targetContentHeader.Key,
                                             string.Join(", ", targetContentHeader.Value));
                                 string content = context.Response.ContentType;
-                                if (this.RewriteTargetInText && hsot != null && content != null &&
+                                if (this.RewriteTargetInText && requestHost != null && content != null &&
                                     (content.IndexOf("text/html", StringComparison.InvariantCultureIgnoreCase) >= 0 ||
                                      content.IndexOf("application/json", StringComparison.InvariantCultureIgnoreCase) >= 0))
                                 {
@@ -259,7 +259,7 @@ namespace XTRemote.Server
                                         var encoder = context.Response.ContentEncoding ?? Encoding.UTF8;
                                         string replaced = encoder.GetString(m.ToArray());
                                         string oldValue = string.Format("//{0}:{1}{2}", this.targetHost, this.targetPort, this.targetPath);
-                                        string newValue = string.Format("//{0}/", hsot);
+                                        string newValue = string.Format("//{0}/", requestHost);
                                         if (TryReplace(replaced, oldValue, newValue, out string newText))
                                         {
                                             byte[] buffer = encoder.GetBytes(newText);

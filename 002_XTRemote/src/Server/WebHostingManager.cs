@@ -151,14 +151,14 @@ namespace XTRemote.Server
             }
         }
 
-        private void Log(MAC connection, string messsage)
+        private void Log(MAC connection, string message)
         {
-            if (!MAC.IsEmpty(connection) && messsage != null)
+            if (!MAC.IsEmpty(connection) && message != null)
             {
                 LogMessageEventHandler eventHandler = LogMessage;
                 if (eventHandler != null)
                 {
-                    eventHandler(connection, messsage);
+                    eventHandler(connection, message);
                 }
             }
         }

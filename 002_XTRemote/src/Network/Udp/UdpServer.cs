@@ -412,8 +412,8 @@ namespace XTRemote.Network.Udp
 						// ReceiveFromAsync returns true when the receive is left pending. A false
 						// return finished at once without raising Completed, so the datagram is
 						// handled here, which also issues the next receive.
-						var completedSync = socket.ReceiveFromAsync(e);
-						if (!completedSync)
+						var pending = socket.ReceiveFromAsync(e);
+						if (!pending)
 						{
 							HandleSocketArgsCompleted(socket, e);
 						}

@@ -943,16 +943,16 @@ namespace System.Collections
                 // thread. A handler removed after this read still receives this notification.
                 var handler = CollectionChanged;
                 if (handler != null)
-                    foreach (var invocationList in handler.GetInvocationList().OfType<NotifyCollectionChangedEventHandler>())
-                        invocationList(this, e);
+                    foreach (var singlecastHandler in handler.GetInvocationList().OfType<NotifyCollectionChangedEventHandler>())
+                        singlecastHandler(this, e);
             }
 
             private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
             {
                 var handler = PropertyChanged;
                 if (handler != null)
-                    foreach (var invocationList in handler.GetInvocationList().OfType<PropertyChangedEventHandler>())
-                        invocationList(this, e);
+                    foreach (var singlecastHandler in handler.GetInvocationList().OfType<PropertyChangedEventHandler>())
+                        singlecastHandler(this, e);
             }
 
             public IEnumerator<T> GetEnumerator() => instance.AsEnumerable().GetEnumerator();
@@ -1133,8 +1133,8 @@ namespace System.Collections
             {
                 var handler = CollectionChanged;
                 if (handler != null)
-                    foreach (var invocationList in handler.GetInvocationList().OfType<NotifyCollectionChangedEventHandler>())
-                        invocationList(this, e);
+                    foreach (var singlecastHandler in handler.GetInvocationList().OfType<NotifyCollectionChangedEventHandler>())
+                        singlecastHandler(this, e);
             }
         }
 
@@ -1148,10 +1148,10 @@ namespace System.Collections
         /// </summary>
         private sealed class EventHelper<TOwnerClass, TDelegate> where TDelegate : Delegate
         {
-            private readonly Func<TOwnerClass, TDelegate> gi;
+            private readonly Func<TOwnerClass, TDelegate> getter;
 
             [DebuggerBrowsable(DebuggerBrowsableState.Never), Browsable(false), DebuggerHidden]
-            private Func<TOwnerClass, TDelegate> Get { [DebuggerStepThrough] get => gi; }
+            private Func<TOwnerClass, TDelegate> Get { [DebuggerStepThrough] get => getter; }
 
             internal EventHelper(string eventName)
             {
@@ -1174,7 +1174,7 @@ namespace System.Collections
                 // the field are a plain delegate call rather than reflection.
                 var p = Expression.Parameter(typeof(TOwnerClass));
                 var convert = Expression.Convert(Expression.Field(p, fi), typeof(TDelegate));
-                gi = Expression.Lambda<Func<TOwnerClass, TDelegate>>(convert, p).Compile();
+                getter = Expression.Lambda<Func<TOwnerClass, TDelegate>>(convert, p).Compile();
             }
 
             internal IEnumerable<TDelegate> GetInvocationList(TOwnerClass forInstance)
