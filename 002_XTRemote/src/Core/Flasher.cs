@@ -100,16 +100,16 @@ namespace XTRemote.Core
 
             // "filename" becomes a plain text field. "file" becomes the file part, whose filename
             // falls back to the key "file" and its content type to application/octet-stream.
-            var dic = new Dictionary<string, object>();
-            dic.Add(Filename, Filename);
-            dic.Add("file", new FileParameter(data));
+            var form = new Dictionary<string, object>();
+            form.Add(Filename, Filename);
+            form.Add("file", new FileParameter(data));
 
             Logger.Debug("Flashing started");
 
             HttpWebResponse response = null;
             try
             {
-                response = PostFormData.MultipartFormDataPost(postUri.OriginalString, UserAgent, dic, credential, referer, token);
+                response = PostFormData.MultipartFormDataPost(postUri.OriginalString, UserAgent, form, credential, referer, token);
 
                 // The response body is read and discarded; only a response without an exception
                 // counts.
@@ -628,10 +628,8 @@ namespace XTRemote.Core
 
                         needsCRLF = true;
 
-                        if (param.Value is FileParameter)
+                        if (param.Value is FileParameter fileToUpload)
                         {
-                            FileParameter fileToUpload = (FileParameter) param.Value;
-
                             // Add just the first part of this param, since we will write the file data directly to the Stream
                             string header =
                                 $"--{boundary}\r\nContent-Disposition: form-data; name=\"{param.Key}\"; filename=\"{fileToUpload.FileName ?? param.Key}\"\r\nContent-Type: {fileToUpload.ContentType ?? "application/octet-stream"}\r\n\r\n";

@@ -54,7 +54,7 @@ namespace XTRemote.Log
         }
         public override System.Boolean Equals(System.Object obj)
         {
-            return obj is Logentry && this.Equals((Logentry)obj);
+            return obj is Logentry other && this.Equals(other);
         }
         public static System.Boolean Equals(Logentry x, Logentry y)
         {

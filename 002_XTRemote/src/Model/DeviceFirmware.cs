@@ -180,7 +180,7 @@ namespace XTRemote.Model
             return Data.SequenceEqual(other.Data);
         }
 
-        public override bool Equals(object obj) => obj is DeviceFirmware ? Equals((DeviceFirmware)obj) : false;
+        public override bool Equals(object obj) => obj is DeviceFirmware other && Equals(other);
 
         public bool Equals(DeviceFirmware x, DeviceFirmware y)
         {

@@ -120,7 +120,7 @@ namespace XTRemote.Server
                     // during the connect are not missed.
                     this.client.XmppSessionStateObserver.Subscribe(OnSessionStateChanged);
                     this.client.XmppXElementStreamObserver
-                        .Where(e => e is Matrix.Xmpp.Client.Message && ((Matrix.Xmpp.Client.Message)e).Type == MessageType.Chat)
+                        .Where(e => e is Matrix.Xmpp.Client.Message message && message.Type == MessageType.Chat)
                         .Subscribe(OnIncomingChatMessage) // to handle Messages with Chat-type received
                         ;
                     this.client.ConnectAsync().GetAwaiter().GetResult();
