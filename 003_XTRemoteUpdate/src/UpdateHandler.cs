@@ -37,7 +37,7 @@ namespace XTRemote.Update
             UpdaterExecutablePath = Path.ChangeExtension(Assembly.GetExecutingAssembly().Location, ".exe");
         }
 
-        public static bool AreExecutablesEqual(string updateUrl, out string updatedExecutableName)
+        public static bool AreExecutablesEqual(string updateUrl, out string updatedExecutablePath)
         {
             if (updateUrl == null)
                 throw new ArgumentNullException(nameof(updateUrl));
@@ -49,23 +49,23 @@ namespace XTRemote.Update
                 // as a local path, which a plain http:// address never is.
                 if (uri.Scheme == Uri.UriSchemeHttps)
                 {
-                    updatedExecutableName = DownloadFile(uri);
+                    updatedExecutablePath = DownloadFile(uri);
                 }
                 else
                 {
-                    updatedExecutableName = updateUrl;
+                    updatedExecutablePath = updateUrl;
                 }
             }
             else
             {
-                updatedExecutableName = updateUrl;
+                updatedExecutablePath = updateUrl;
             }
 
-            if (File.Exists(updatedExecutableName))
+            if (File.Exists(updatedExecutablePath))
             {
                 try
                 {
-                    var updatedHash = ComputeHash(new FileInfo(updatedExecutableName));
+                    var updatedHash = ComputeHash(new FileInfo(updatedExecutablePath));
                     var installedHash = ComputeHash(new FileInfo(InstalledExecutablePath));
 
                     // Sequence equal to compare arrays
@@ -116,28 +116,20 @@ namespace XTRemote.Update
 
             try
             {
-                using (WebClient wc = new WebClient()
+                using (WebClient webClient = new WebClient()
                 {
                     Proxy = null,
                     Credentials = null,
                     UseDefaultCredentials = false
                 })
                 {
-                    try
+                    using (FileStream file = new FileStream(newFilename, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, BufferSize))
                     {
-                        using (FileStream file = new FileStream(newFilename, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, BufferSize))
-                        {
-                            // downloads the file into memory then flush it to stream because when opening a webstream it is unseekable
-                            var fileData = wc.DownloadData(uri);
-                            file.Write(fileData, 0, fileData.Length);
-                            file.Flush();
-                            file.Close();
-                        }
-                    }
-                    catch (Exception)
-                    {
-                        // re-throw for handling below and prevents further execution of this pipeline
-                        throw;
+                        // downloads the file into memory then flush it to stream because when opening a webstream it is unseekable
+                        var fileData = webClient.DownloadData(uri);
+                        file.Write(fileData, 0, fileData.Length);
+                        file.Flush();
+                        file.Close();
                     }
                 }
             }
