@@ -91,31 +91,9 @@ namespace XTRemote
 
             Placeholder = placeholder;
 
-            // groupCount counts placeholders and becomes GroupCount. Each placeholder turns into
-            // the named group "1", "2", ... in order of appearance.
-            int groupCount = 0;
-            int startIndex = 0;
-            int placeholderIndex;
-            string pattern = "";
-            // Example "abc §x§-s": "abc " is escaped to "abc\s", then "§x" gives (?<1>[^x]*), then
-            // "x§-" gives "x" and (?<2>[^-]*), and "-s" is the remainder.
-            while ((placeholderIndex = searchPattern.IndexOf(placeholder, startIndex)) > -1)
-            {
-                pattern += ReplaceChars(searchPattern.Substring(startIndex, placeholderIndex - startIndex));
-                // The character after the placeholder bounds the group, which captures everything
-                // up to it.
-                ++placeholderIndex;
-                // A placeholder at the end of the pattern has no bounding character and captures
-                // the rest of the input.
-                pattern += placeholderIndex < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (++groupCount).ToString(), ReplaceChars(new string(new char[1] { searchPattern[placeholderIndex] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (++groupCount).ToString());
-                // startIndex points at the bounding character, not past it. That character is
-                // therefore also emitted as a literal on the next pass, and the match must contain
-                // it.
-                startIndex = placeholderIndex;
-            }
-            if (startIndex < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(startIndex)); }
-            // Result for "Price: § Euro": \w*Price:\s(?<1>[^\s]*)\sEuro\w*
-            pattern = string.Format(CultureInfo.InvariantCulture, "{1}{0}{1}", pattern, AnyString);
+            // Each placeholder turns into the named group "1", "2", ... in order of appearance, and
+            // their count becomes GroupCount.
+            string pattern = BuildPattern(searchPattern, placeholder, out int groupCount);
             OriginalPattern = searchPattern;
             MaxMatchCount = maxMatchCount;
             GroupCount = groupCount;
@@ -261,19 +239,7 @@ namespace XTRemote
             // any match.
             string input = inputString.Substring(startIndex);
             List<string[]> list = new List<string[]>();
-            int groupCount = 0;
-            int patternIndex = 0;
-            int placeholderIndex;
-            string pattern = "";
-            while ((placeholderIndex = searchPattern.IndexOf(placeholder, patternIndex)) > -1)
-            {
-                pattern += ReplaceChars(searchPattern.Substring(patternIndex, placeholderIndex - patternIndex));
-                ++placeholderIndex;
-                pattern += placeholderIndex < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (++groupCount).ToString(), ReplaceChars(new string(new char[1] { searchPattern[placeholderIndex] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (++groupCount).ToString());
-                patternIndex = placeholderIndex;
-            }
-            if (patternIndex < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(patternIndex)); }
-            pattern = string.Format(CultureInfo.InvariantCulture, "{1}{0}{1}", pattern, AnyString);
+            string pattern = BuildPattern(searchPattern, placeholder, out int groupCount);
             // Built per call without RegexOptions.Compiled, because this regex is not reused after
             // the call.
             Regex regex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Singleline);
@@ -330,19 +296,7 @@ namespace XTRemote
             if (new List<char>(PlaceholderInvalidChars.ToCharArray()).Contains(placeholder)) { throw new ArgumentException("The placeholder is a invalid char."); }
 
             string input = inputString.Substring(startIndex);
-            int groupCount = 0;
-            int patternIndex = 0;
-            int placeholderIndex;
-            string pattern = "";
-            while ((placeholderIndex = searchPattern.IndexOf(placeholder, patternIndex)) > -1)
-            {
-                pattern += ReplaceChars(searchPattern.Substring(patternIndex, placeholderIndex - patternIndex));
-                ++placeholderIndex;
-                pattern += placeholderIndex < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (++groupCount).ToString(), ReplaceChars(new string(new char[1] { searchPattern[placeholderIndex] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (++groupCount).ToString());
-                patternIndex = placeholderIndex;
-            }
-            if (patternIndex < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(patternIndex)); }
-            pattern = string.Format(CultureInfo.InvariantCulture, "{1}{0}{1}", pattern, AnyString);
+            string pattern = BuildPattern(searchPattern, placeholder, out int groupCount);
             Regex regex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Singleline);
             if (maximumResults == int.MaxValue)
             {
@@ -366,6 +320,36 @@ namespace XTRemote
                     m = m.NextMatch();
                 }
             }
+        }
+
+        /// <summary>
+        /// The regular expression for a search pattern, with the number of its placeholders.
+        /// </summary>
+        private static string BuildPattern(string searchPattern, char placeholder, out int groupCount)
+        {
+            groupCount = 0;
+            int startIndex = 0;
+            int placeholderIndex;
+            string pattern = "";
+            // Example "abc §x§-s": "abc " is escaped to "abc\s", then "§x" gives (?<1>[^x]*), then
+            // "x§-" gives "x" and (?<2>[^-]*), and "-s" is the remainder.
+            while ((placeholderIndex = searchPattern.IndexOf(placeholder, startIndex)) > -1)
+            {
+                pattern += ReplaceChars(searchPattern.Substring(startIndex, placeholderIndex - startIndex));
+                // The character after the placeholder bounds the group, which captures everything
+                // up to it.
+                ++placeholderIndex;
+                // A placeholder at the end of the pattern has no bounding character and captures
+                // the rest of the input.
+                pattern += placeholderIndex < searchPattern.Length ? string.Format(CultureInfo.InvariantCulture, "(?<{0}>[^{1}]*)", (++groupCount).ToString(), ReplaceChars(new string(new char[1] { searchPattern[placeholderIndex] }))) : string.Format(CultureInfo.InvariantCulture, "(?<{0}>.*)", (++groupCount).ToString());
+                // startIndex points at the bounding character, not past it. That character is
+                // therefore also emitted as a literal on the next pass, and the match must contain
+                // it.
+                startIndex = placeholderIndex;
+            }
+            if (startIndex < searchPattern.Length) { pattern += ReplaceChars(searchPattern.Substring(startIndex)); }
+            // Result for "Price: § Euro": \w*Price:\s(?<1>[^\s]*)\sEuro\w*
+            return string.Format(CultureInfo.InvariantCulture, "{1}{0}{1}", pattern, AnyString);
         }
 
         //Clear chars from the pattern.
