@@ -235,19 +235,7 @@ namespace XTRemote.Core
             }
 
             fullresponse = null;
-            var pathTail = uri.AbsolutePath;
-            var query = string.Empty;
-            if (parameters != null)
-            {
-                // For {a: "1 2", b: "x"} this gives "?a=1%202&b=x"; values are escaped and keys
-                // are not. An empty dictionary gives just "?".
-                query = "?" + string.Join("&", parameters.Select(n => n.Key + "=" + Uri.EscapeDataString(n.Value)));
-            }
-
-            // Only scheme, host, port, path and query are kept, so the original query and fragment
-            // of uri are dropped.
-            var uriBuilder = new UriBuilder(uri.Scheme, host, uri.Port, pathTail, query);
-            uri = uriBuilder.Uri;
+            uri = WithQuery(uri, parameters);
 
             try
             {
@@ -288,19 +276,7 @@ namespace XTRemote.Core
                 Logger.Add(LogentryType.Debug, "No token.");
             }
 
-            var pathTail = uri.AbsolutePath;
-            var query = string.Empty;
-            if (parameters != null)
-            {
-                // Same query building as the synchronous variant; an empty dictionary gives just
-                // "?".
-                query = "?" + string.Join("&", parameters.Select(n => n.Key + "=" + Uri.EscapeDataString(n.Value)));
-            }
-
-            // Only scheme, host, port, path and query are kept, so the original query and fragment
-            // of uri are dropped.
-            var uriBuilder = new UriBuilder(uri.Scheme, host, uri.Port, pathTail, query);
-            uri = uriBuilder.Uri;
+            uri = WithQuery(uri, parameters);
             string response = null;
 
             using (var webclient = new TimeoutWebClient
@@ -343,6 +319,24 @@ namespace XTRemote.Core
             }
 
             return response;
+        }
+
+        /// <summary>
+        /// Only scheme, host, port and path of uri are kept, so its original query and fragment
+        /// are dropped, and the parameters become the query.
+        /// </summary>
+        private static Uri WithQuery(Uri uri, IDictionary<string, string> parameters)
+        {
+            var query = string.Empty;
+            if (parameters != null)
+            {
+                // For {a: "1 2", b: "x"} this gives "?a=1%202&b=x"; values are escaped and keys
+                // are not. An empty dictionary gives just "?".
+                query = "?" + string.Join("&", parameters.Select(n => n.Key + "=" + Uri.EscapeDataString(n.Value)));
+            }
+
+            var uriBuilder = new UriBuilder(uri.Scheme, uri.Host, uri.Port, uri.AbsolutePath, query);
+            return uriBuilder.Uri;
         }
 
         internal static byte[] CreatePOST(Uri url, byte[] payload, NetworkCredential credential)
