@@ -211,22 +211,27 @@ namespace XTRemote.Log
 				syncLock.ExitWriteLock();
 			}
 		}
-		private bool SaveAsTextInternal(string filename, bool overwrite)
+		/// <summary>
+		/// The entries as they are now, or null when the read lock is not had within 200 ms.
+		/// </summary>
+		private Logentry[] TakeSnapshot()
 		{
-			Logentry[] logentryArray = null;
 			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200));
 			try
 			{
-				if (lockTaken)
-					logentryArray = entries.ToArray();
+				return lockTaken ? entries.ToArray() : null;
 			}
 			finally
 			{
 				if (lockTaken)
 					syncLock.ExitReadLock();
 			}
+		}
+		private bool SaveAsTextInternal(string filename, bool overwrite)
+		{
 			// Without the lock there is nothing to save, and the file stays as it is.
-			if (!lockTaken)
+			Logentry[] logentryArray = TakeSnapshot();
+			if (logentryArray == null)
 				return false;
 			try
 			{
@@ -243,20 +248,9 @@ namespace XTRemote.Log
 		}
 		private bool SaveAsXmlInternal(string filename, bool overwrite)
 		{
-			Logentry[] logentryArray = null;
-			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200));
-			try
-			{
-				if (lockTaken)
-					logentryArray = entries.ToArray();
-			}
-			finally
-			{
-				if (lockTaken)
-					syncLock.ExitReadLock();
-			}
 			// Without the lock there is nothing to save, and the file stays as it is.
-			if (!lockTaken)
+			Logentry[] logentryArray = TakeSnapshot();
+			if (logentryArray == null)
 				return false;
 			// Append mode for XML reads the existing file, puts its entries before the current
 			// ones and rewrites the whole file. If the existing file can't be read, nothing is
@@ -304,20 +298,9 @@ namespace XTRemote.Log
 		}
 		private bool SaveAsBinaryInternal(string filename, bool overwrite)
 		{
-			Logentry[] logentryArray = null;
-			bool lockTaken = syncLock.TryEnterReadLock(TimeSpan.FromMilliseconds(200));
-			try
-			{
-				if (lockTaken)
-					logentryArray = entries.ToArray();
-			}
-			finally
-			{
-				if (lockTaken)
-					syncLock.ExitReadLock();
-			}
 			// Without the lock there is nothing to save, and the file stays as it is.
-			if (!lockTaken)
+			Logentry[] logentryArray = TakeSnapshot();
+			if (logentryArray == null)
 				return false;
 			if (!overwrite && File.Exists(filename))
 			{
